@@ -1,0 +1,7 @@
+namespace CyteTra
+{
+    interface IMode
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,78 @@
+using PiLib.Accessor;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+namespace CyteTra
+{
+    /// <summary>
+    /// Entry point. args[0] is the config file path, or "-v" to print the version; args[1] is the
+    /// optional root path.
+    /// </summary>
+    class Program
+    {
+        private static int minThreadPool = 150;
+        private static string sysRootPath = Path.DirectorySeparatorChar.ToString();
+        static async Task<int> InternalMainAsync(ConfigFile configFiles)
+        {
+            var mainApp = new StartUpApp(sysRootPath);
+
+            return await Task.Run(() => mainApp.StartUpMain(configFiles));
+        }
+
+        static void Main(string[] args)
+        {
+            try
+            {
+                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+                // With no arguments this throws IndexOutOfRangeException, and the empty finally
+                // lets it end the process.
+                if (args[0].Equals("-v"))
+                {
+                    string version = String.Format(fileVersionInfo.ProductVersion ?? "");
+                    System.Console.WriteLine(version);
+                    Environment.Exit(0);
+                }
+                System.Console.WriteLine("== " + Assembly.GetExecutingAssembly().GetName().Name + " Apication [" + fileVersionInfo.ProductVersion + "] started ==");
+            }
+            finally
+            {
+            }
+            // 基底フォルダパス
+            try
+            {
+                // Optional: when missing, the exception is printed and the default separator-only
+                // root is kept.
+                sysRootPath = args[1]; // /かc:\
+            }
+            catch (System.Exception e)
+            {
+                System.Console.WriteLine(e);
+            }
+
+            try
+            {
+                ThreadPool.GetMinThreads(out int cnt1, out int cnt2);
+                // Raises only the worker minimum to 150 and keeps the I/O completion minimum. This
+                // lets many blocking tasks (sleeping macros, polling loops) start without
+                // thread-pool injection delay.
+                ThreadPool.SetMinThreads(minThreadPool, cnt2);
+                ThreadPool.GetMinThreads(out cnt1, out cnt2);
+                Console.WriteLine($"Set Worker:{cnt1} Completion:{cnt2}");
+
+                // メインプロセス
+                ConfigFile configFiles = ConfigFile.LoadConfigFile(args[0]);
+                // Blocks until StartUpMain returns. Exceptions from here on are swallowed by the
+                // empty catch.
+                int ret = InternalMainAsync(configFiles).Result;
+                
+                Console.WriteLine("MainEnd.");
+            }
+            catch (Exception e)
+            {
+            }
+        }
+    }
+}
