@@ -18,7 +18,7 @@ namespace PiLib.Accessor
         private static string CertificationFile;
         private const string LIBCRYPT = "libcrypt.so.1";
         [DllImport(LIBCRYPT, EntryPoint = "crypt")]
-        private static extern String crypt(string phrase, string setting);
+        private static extern IntPtr crypt(string phrase, string setting);
 
         /// <summary>
         /// sysRoot is joined directly to "proc", so it must end with a separator. For example,
@@ -57,7 +57,7 @@ namespace PiLib.Accessor
 
             string orgMsg = serialBuf_b + magic + serialBuf;
             String salt = "$6$";
-            string crypted = crypt(orgMsg, salt);
+            string crypted = Marshal.PtrToStringAnsi(crypt(orgMsg, salt));
             // The first four characters of the crypt output are dropped before comparing.
             string hashValue = crypted.Substring(4, crypted.Length - 4);
             string path = Assembly.GetEntryAssembly().Location;

@@ -9,13 +9,13 @@ namespace StartUpMessage {
 		public StartUpMessage() {
 			i2cFilename = "/dev/i2c-1";
 			lines = new string[2] {"ｷﾄﾞｳﾁｭｳ         ", "                "};
-			var mode = PiMode.NOOP;
+			var mode = PiMode.Emulator;
 			try {
-				// If the bus cannot be opened the driver runs in NOOP mode with a null accessor.
+				// If the bus cannot be opened the driver runs in Emulator mode with a null accessor.
 				deviceAccessor = I2CDeviceAccessor.Open(i2cFilename);
-				mode = PiMode.SM1602;
+				mode = PiMode.Drive_I2C;
 			} catch {
-				mode = PiMode.NOOP;
+				mode = PiMode.Emulator;
 				deviceAccessor = null;
 			}
 			dispDrv = new ACM1602NI_drv(mode, ref deviceAccessor);

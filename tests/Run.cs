@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts a program of the build under Mono and collects what it prints.
+    /// </summary>
+    internal static class Run
+    {
+        public static string Dir => AppDomain.CurrentDomain.BaseDirectory;
+
+        public static (int code, string output) Program(string exe, string args, int timeoutMs = 30000, string workDir = null)
+        {
+            var p = Start(exe, args, workDir);
+            var output = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(timeoutMs))
+            {
+                p.Kill();
+                throw new TimeoutException(exe + " did not end");
+            }
+            return (p.ExitCode, output.Result);
+        }
+
+        public static Process Start(string exe, string args, string workDir = null)
+        {
+            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, exe)}\" {args}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true,
+                WorkingDirectory = workDir ?? Dir,
+            };
+            return Process.Start(info);
+        }
+
+        public static string TempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "unit-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir + Path.DirectorySeparatorChar;
+        }
+    }
+}
