@@ -724,7 +724,7 @@ namespace CameraController
 
             if ((command.Type == CustomCommand.ActionType.ActionCustom) && (command.Command.Length > 0))
             {
-                (code, _) = await ExecHttpCommand.ExecCommand(this.shcema, this.IpAddress, this.Port, command.Command, this.UserID, this.Password);
+                code = (await ExecHttpCommand.ExecCommand(this.shcema, this.IpAddress, this.Port, command.Command, this.UserID, this.Password)).status;
             }
             else
             {
