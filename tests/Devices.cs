@@ -44,6 +44,10 @@ namespace Tests
         public Devices(params string[] options)
         {
             Ports = options.Select(_ => FreePort()).ToArray();
+            if (Ports.Length == 0)
+            {
+                return;
+            }
             var args = string.Join(" ", Ports.Select((port, i) => $"\"{port}{options[i]}\""));
             process = Process.Start(new ProcessStartInfo("python3", $"-u \"{Path.Combine(Stubs, "devices.py")}\" {args}")
             {
@@ -86,8 +90,8 @@ namespace Tests
 
         public void Dispose()
         {
-            try { process.Kill(); } catch { }
-            process.Dispose();
+            try { process?.Kill(); } catch { }
+            process?.Dispose();
         }
     }
 }

@@ -81,7 +81,7 @@ namespace StartUpSwitcher
         private void KeyEventHandler(KeyMatrix.KeyEvent key)
         {
             // Only key-down events update the shown id, so a release leaves the last id on screen.
-            if (key.State == KeyMatrix.KeyState.KEY_DOWN)
+            if (key.State == KeyMatrix.KeyState.pressed)
             {
                 lastKeyId = key.KeyId;
             }

@@ -195,7 +195,7 @@ namespace StartUpSwitcher
             {
                 checkOrderIndex = 0;
                 DrawDisplay(joystickCheckStr, joystickCheckMessage[checkOrderIndex]);
-                dispDrv.UpdateCharData(1, 1, (int)arrowData[checkOrderIndex]);
+                dispDrv.UpdateCharData(1, 1, arrowData[checkOrderIndex]);
                 return StateAdCheckAction;
             }
             return StateAdCheckMessageAction;
@@ -247,7 +247,7 @@ namespace StartUpSwitcher
                         {
                             checkOrderIndex++;
                             DrawDisplay(joystickCheckStr, joystickCheckMessage[checkOrderIndex]);
-                            dispDrv.UpdateCharData(1, 1, (int)arrowData[checkOrderIndex]);
+                            dispDrv.UpdateCharData(1, 1, arrowData[checkOrderIndex]);
                         }
                         break;
                     case 1:
@@ -255,7 +255,7 @@ namespace StartUpSwitcher
                         {
                             checkOrderIndex++;
                             DrawDisplay(joystickCheckStr, joystickCheckMessage[checkOrderIndex]);
-                            dispDrv.UpdateCharData(1, 1, (int)arrowData[checkOrderIndex]);
+                            dispDrv.UpdateCharData(1, 1, arrowData[checkOrderIndex]);
                         }
                         break;
                     case 2:
@@ -263,7 +263,7 @@ namespace StartUpSwitcher
                         {
                             checkOrderIndex++;
                             DrawDisplay(joystickCheckStr, joystickCheckMessage[checkOrderIndex]);
-                            dispDrv.UpdateCharData(1, 1, (int)arrowData[checkOrderIndex]);
+                            dispDrv.UpdateCharData(1, 1, arrowData[checkOrderIndex]);
                         }
                         break;
                     case 3:
@@ -386,7 +386,7 @@ namespace StartUpSwitcher
         private void KeyEventHandler(KeyMatrix.KeyEvent key)
         {
             // Only presses are queued, so releasing a key is never taken as a second press.
-            if (key.State == KeyMatrix.KeyState.Press)
+            if (key.State == KeyMatrix.KeyState.pressed)
             {
                 EventData ev = new EventData();
                 // KeyId indexes keyEventConverter. The ids that map to EventInvalid never match

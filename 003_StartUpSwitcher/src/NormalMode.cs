@@ -262,9 +262,9 @@ namespace StartUpSwitcher
 											// decoded for the log line.
 											if ((evd.Name >= EventName.KeyEvent0 &&
 											    evd.Name <= EventName.KeyEventFocusNear)) {
-												if ((KeyMatrix.KeyState) evd.data == KeyMatrix.KeyState.KeyPrInput)
+												if ((KeyMatrix.KeyState) evd.data == KeyMatrix.KeyState.pressed)
 													evdata = "(pressed)";
-												else if ((KeyMatrix.KeyState) evd.data == KeyMatrix.KeyState.KeyUpInput)
+												else if ((KeyMatrix.KeyState) evd.data == KeyMatrix.KeyState.released)
 													evdata = "(released)";
 											}
 											else if (evd.Name == EventName.EventChangeCamera)
@@ -341,19 +341,19 @@ namespace StartUpSwitcher
 			string message = "";
 
 			switch(type) {
-			case ConnectionException.ErrorType.Timeout:
+			case ConnectionException.ErrorType.ConnectionTimeOut:
 				message = langMessage.statusTimeoutStr;
 				break;
-			case ConnectionException.ErrorType.Connect:
+			case ConnectionException.ErrorType.ConnectionError:
 				message = langMessage.statusConnectErrorStr;
 				break;
-			case ConnectionException.ErrorType.HostName:
-			case ConnectionException.ErrorType.NameResolution:
-			case ConnectionException.ErrorType.FormatException:
+			case ConnectionException.ErrorType.NotSetDnsServer:
+			case ConnectionException.ErrorType.AddressNotFoundByDns:
+			case ConnectionException.ErrorType.DnsError:
 				message = langMessage.statusDnsErrorStr;
 				break;
-			// NoUnit for a switcher or with no unit type leaves the message empty.
-			case ConnectionException.ErrorType.NoUnit:
+			// UnregisteredUnit for a switcher or with no unit type leaves the message empty.
+			case ConnectionException.ErrorType.UnregisteredUnit:
 				if (unitType == AccessUnit.Camera) {
 					message = langMessage.statusNoCameraStr;
 				}
@@ -361,7 +361,7 @@ namespace StartUpSwitcher
 					message = langMessage.statusNoDeviceStr;
 				}
 				break;
-			case ConnectionException.ErrorType.NoCommand:
+			case ConnectionException.ErrorType.UnregisteredCmd:
 				message = langMessage.statusNoCommnadStr;
 				break;
 			default:
@@ -428,8 +428,8 @@ namespace StartUpSwitcher
 				ev.Name = EventName.EventHTTPResponse;
 				ev.data = GetConnectionExceptionMessage(connEx.Type, AccessUnit.Camera);
 				SetStatusMssage(ev.data as string);
-				// NoCommand updates the status but is not written to the camera log.
-				if (connEx.Type != ConnectionException.ErrorType.NoCommand) {
+				// UnregisteredCmd updates the status but is not written to the camera log.
+				if (connEx.Type != ConnectionException.ErrorType.UnregisteredCmd) {
 					AddCameraLog(selectedCameraNumber, (int)connEx.Type);
 				}
 			}
@@ -671,7 +671,7 @@ namespace StartUpSwitcher
 					case MacroAction.ActionType.SelectedCamera:
 						unitType = AccessUnit.Camera;
 						logNumber = selectedNumber;
-						cc = new CustomCommand(CustomCommand.ActionType.SetHttpCommand, "", "", action.Value.CommandValue);
+						cc = new CustomCommand(CustomCommand.ActionType.ActionCustom, "", "", action.Value.CommandValue);
 						task = selectedCamera.ExecCustomCommand(cc);
 						httpStatus = (int)WaitHttpResponse(task, AccessUnit.Camera, selectedNumber);
 						break;
@@ -679,7 +679,7 @@ namespace StartUpSwitcher
 						unitType = AccessUnit.Camera;
 						logNumber = int.Parse(action.Value.Number);
 						ICameraController fixedCamera = cameraList[action.Value.Number].CreateCameraController();
-						cc = new CustomCommand(CustomCommand.ActionType.SetHttpCommand, "", "", action.Value.CommandValue);
+						cc = new CustomCommand(CustomCommand.ActionType.ActionCustom, "", "", action.Value.CommandValue);
 						task = fixedCamera.ExecCustomCommand(cc);
 						httpStatus = (int)WaitHttpResponse(task, AccessUnit.Camera, logNumber);
 
@@ -1033,7 +1033,7 @@ namespace StartUpSwitcher
 			if(repeatEv != EventName.EventInvalid) {
 				EventData ev = new EventData();
 				ev.Name = repeatEv;
-				ev.data = KeyMatrix.KeyState.KeyPrInput;
+				ev.data = KeyMatrix.KeyState.pressed;
 				ev.date = DateTime.Now;
 				eventList?.TryAdd(ev);
 			}
@@ -1304,31 +1304,31 @@ namespace StartUpSwitcher
 			case EventName.KeyEvent7:
 			case EventName.KeyEvent8:
 			case EventName.KeyEvent9:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					SetNumberMessage((int)ev.Name);
 					ClearActionMssage();
 				}
 				break;
 			case EventName.KeyEventClear:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					ClearSelectedNumber();
 					ClearActionMssage();
 				}
 				break;
 			case EventName.KeyEventAutoFocus:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					SetAutoFocus();
 					ClearSelectedNumber();
 					ClearActionMssage();
 				}
 				break;
 			case EventName.KeyEventFocusFar:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					SetManualFocus();
 					FocusFar();
 					nextAction = StateFocusAction;
 				}
-				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyUpInput) {
+				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.released) {
 					FocusStop();
 				}
 				ClearSelectedNumber();
@@ -1339,19 +1339,19 @@ namespace StartUpSwitcher
 				ChangeSelecetedCameta(selectNumber);
 				break;
 			case EventName.KeyEventFocusNear:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					SetManualFocus();
 					FocusNear();
 					nextAction = StateFocusAction;
 				}
-				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyUpInput) {
+				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.released) {
 					FocusStop();
 				}
 				ClearSelectedNumber();
 				ClearActionMssage();
 				break;
 			case EventName.KeyEventPresetMove:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					// Preset 00 is allowed for moving. Setting a preset below needs a number above
 					// zero.
 					if (numberMessage.Length > 0 && selectNumber >= 0) {
@@ -1366,7 +1366,7 @@ namespace StartUpSwitcher
 				}
 				break;
 			case EventName.KeyEventPresetSet:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					if (selectNumber > 0) {
 						nextAction = StatePasswordAction;
 						passwordMessage = langMessage.inputPasswordStr;
@@ -1386,12 +1386,12 @@ namespace StartUpSwitcher
 				}
 				break;
 			case EventName.KeyEventCamera:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					ChangeSelecetedCameta(selectNumber);
 				}
 				break;
 			case EventName.KeyEventCustom:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					ClearActionMssage();
 					if (selectNumber > 0) {
 						// Custom ranges: 1 to 80 are camera commands, 81 to 90 are switcher
@@ -1537,10 +1537,10 @@ namespace StartUpSwitcher
 			ActionHandler nextAction = new ActionHandler(StateFocusAction);
 			switch (ev.Name) {
 			case EventName.KeyEventFocusFar:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					FocusFar();
 				}
-				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyUpInput) {
+				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.released) {
 					FocusStop();
 					nextAction = StateNormalAction;
 				}
@@ -1548,10 +1548,10 @@ namespace StartUpSwitcher
 				ClearActionMssage();
 				break;
 			case EventName.KeyEventFocusNear:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					FocusNear();
 				}
-				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyUpInput) {
+				else if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.released) {
 					FocusStop();
 					nextAction = StateNormalAction;
 				}
@@ -1589,7 +1589,7 @@ namespace StartUpSwitcher
 			case EventName.KeyEvent8:
 			case EventName.KeyEvent9:
 				KeyMatrix.KeyState state = (KeyMatrix.KeyState)(ev.data);
-				if (state == KeyMatrix.KeyState.KeyPrInput) {
+				if (state == KeyMatrix.KeyState.pressed) {
 					SetAutoTransTimer(60000);
 					actionMessage += ((int)(ev.Name)).ToString();
 					// The password is checked after five digits. A longer stored password can
@@ -1621,7 +1621,7 @@ namespace StartUpSwitcher
 				}
 				break;
 			case EventName.KeyEventClear:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					if (actionMessage.Equals("")) {
 						nextAction = StateNormalAction;
 						curDisplayHandler = DrawDisplay;
@@ -1778,7 +1778,7 @@ namespace StartUpSwitcher
 				KeyMatrix.KeyState state = (KeyMatrix.KeyState)(ev.data);
 				// Each Custom press shows the next info page. After the last page, the next press
 				// returns to the normal screen.
-				if (state == KeyMatrix.KeyState.KeyPrInput) {
+				if (state == KeyMatrix.KeyState.pressed) {
 					if (unitInfoList.Count > 0) {
 						curUnitInfoText = unitInfoList[0];
 						unitInfoList.RemoveAt(0);
@@ -1790,7 +1790,7 @@ namespace StartUpSwitcher
 				}
 				break;
 			case EventName.KeyEventClear:
-				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.KeyPrInput) {
+				if ((KeyMatrix.KeyState)(ev.data) == KeyMatrix.KeyState.pressed) {
 					nextAction = StateNormalAction;
 					curDisplayHandler = DrawDisplay;
 				}

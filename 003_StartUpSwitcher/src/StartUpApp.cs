@@ -43,20 +43,20 @@ namespace StartUpSwitcher
 
         public StartUpApp(string sysRoot)
         {
-            PiMode piMode = PiMode.Pi3B;
+            PiMode piMode = PiMode.Emulator;
             rootDir = sysRoot;
 
             try
             {
-                // If i2c-1 opens, the unit is treated as PiM024. On failure it falls back to Pi3B
+                // If i2c-1 opens, the unit drives the bus (Drive_I2C). On failure it falls back to Emulator
                 // with a null accessor passed on to the display and joystick.
                 deviceAccessor = I2CDeviceAccessor.Open(i2cFilename);
 
-                piMode = PiMode.PiM024;
+                piMode = PiMode.Drive_I2C;
             }
             catch
             {
-                piMode = PiMode.Pi3B;
+                piMode = PiMode.Emulator;
                 deviceAccessor = null;
 
                 PiGpioHelper.SetSystemPath(sysRoot);
