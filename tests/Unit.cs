@@ -67,12 +67,24 @@ namespace Tests
         /// <summary>The devices.py port that stands for a port written in the config.</summary>
         public int Port(int configPort) => ports[configPort];
 
-        public void Start(string exe, string fileList = "FileList.xml")
+        /// <param name="ownCopy">run a copy of the build, for programs that write beside themselves</param>
+        public void Start(string exe, string fileList = "FileList.xml", bool ownCopy = false)
         {
+            if (ownCopy)
+            {
+                ProgramDir = Run.TempDir();
+                foreach (var file in Directory.GetFiles(Run.Dir))
+                {
+                    File.Copy(file, Path.Combine(ProgramDir, Path.GetFileName(file)));
+                }
+                exe = Path.Combine(ProgramDir, exe);
+            }
             program = Run.Start(exe, $"{fileList} \"{Root}\"", Config);
             program.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
             program.BeginOutputReadLine();
         }
+
+        public string ProgramDir { get; private set; }
 
         public bool Exited(int timeoutMs) => program.WaitForExit(timeoutMs);
 
