@@ -91,7 +91,11 @@ namespace Tests
         public int ExitCode => program.ExitCode;
 
         /// <summary>Waits for a printed line holding text, after the last one waited for.</summary>
-        public string WaitFor(string text, int timeoutMs = 15000)
+        public string WaitFor(string text, int timeoutMs = 15000) => WaitFor(line => line.Contains(text), text, timeoutMs);
+
+        public string WaitForMatch(string pattern) => WaitFor(line => System.Text.RegularExpressions.Regex.IsMatch(line, pattern), pattern, 15000);
+
+        private string WaitFor(Func<string, bool> wanted, string text, int timeoutMs)
         {
             var end = Environment.TickCount + timeoutMs;
             while (Environment.TickCount < end)
@@ -100,7 +104,7 @@ namespace Tests
                 {
                     for (; cursor < output.Count; cursor++)
                     {
-                        if (output[cursor].Contains(text))
+                        if (wanted(output[cursor]))
                         {
                             return output[cursor++];
                         }
