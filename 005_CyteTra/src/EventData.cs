@@ -1,4 +1,3 @@
-using CyteTra.TelnetControl;
 
 namespace CyteTra
 {
@@ -6,10 +5,10 @@ namespace CyteTra
     {
         public EventName Name = new EventName();
         /// <summary>
-        /// portNo is 0 and state is unknown until the sender sets them.
+        /// portNo is 0 and state is Invalid until the sender sets them.
         /// </summary>
         public int portNo=0;
-        public ReceiveCommand.PortState state = ReceiveCommand.PortState.unknown;
+        public ReceiveCommand.PortState state = ReceiveCommand.PortState.Invalid;
 
         public object data = null;
     }

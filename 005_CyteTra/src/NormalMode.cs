@@ -386,7 +386,7 @@ namespace CyteTra
                     {
                         eventItem.Name = EventName.EventSensorAction;
                         eventItem.portNo = portEv.port;
-                        if (GpioStaticParam.GpioState.active == portEv.State)
+                        if (GpioStaticParam.GpioState.FallingEdge == portEv.State)
                         {
                             // Odd macro key for the active (falling) edge, even for release: port
                             // 0 -> "1"/"2", port 3 -> "7"/"8", matching the 8 macros loaded in
@@ -404,7 +404,7 @@ namespace CyteTra
                     break;
 
                 case PortType.InitializeWebAccountPort:
-                    if (GpioStaticParam.GpioState.active == portEv.State)
+                    if (GpioStaticParam.GpioState.FallingEdge == portEv.State)
                     {
                         eventItem.Name = EventName.EventPushInitButton;
                     }
@@ -420,7 +420,7 @@ namespace CyteTra
                 // GetPortType never returns SystemRebootPort, so this case is not reached from the
                 // shown code.
                 case PortType.SystemRebootPort:
-                    if (GpioStaticParam.GpioState.active == portEv.State)
+                    if (GpioStaticParam.GpioState.FallingEdge == portEv.State)
                     {
                         Console.WriteLine("SystemRebootPort is Active!\nRestart Apps.");
                         StartUpApp.ExecCommand("/usr/bin/touch", "/opt/piLab/reboot.txt");

@@ -33,7 +33,7 @@ namespace CyteTra
                 deviceAccessor = PiLib.Accessor.I2CDeviceAccessor.Open(i2cFilename);
 
                 int initializePortNo = 26;
-                PiGpioHelper.SetDirection(initializePortNo, GpioDirection.Output);
+                PiGpioHelper.SetDirection(initializePortNo, GpioDirection.Out);
                 PiGpioHelper.SetValue(initializePortNo, 0);
             }
             catch
@@ -100,9 +100,9 @@ namespace CyteTra
 
         private void checkInitializationButton()
         {
-            PiGpioHelper.SetDirection(errorLedPortNo, GpioDirection.Output);
+            PiGpioHelper.SetDirection(errorLedPortNo, GpioDirection.Out);
             const int pushButtonPortNo = 9;
-            PiGpioHelper.SetDirection(pushButtonPortNo, GpioDirection.Input);
+            PiGpioHelper.SetDirection(pushButtonPortNo, GpioDirection.In);
             if (PiGpioHelper.GetValue(pushButtonPortNo) == 0)
             {
                 int count = 0;
