@@ -4,7 +4,8 @@ switcher, I/O devices and the unit's own web page. Not the real devices: one sma
 per port on 127.0.0.1 that prints every request and answers the way the programs read it.
 
 usage: devices.py PORT[:option...] ...
-  options:  body=TEXT     answer every request with TEXT (e.g. EXCLUSION_CONTROL_ERROR, status=1)
+  options:  body=TEXT     answer every request with TEXT (e.g. EXCLUSION_CONTROL_ERROR, status=1);
+                          it comes last and may hold colons
             status=CODE   answer every request with this HTTP status
             auth=PASSWORD ONVIF requests must carry a WS-Security digest made with PASSWORD,
                           other requests HTTP Basic credentials with PASSWORD (else 401)
@@ -164,7 +165,13 @@ def main(args):
     servers = []
     for arg in args:
         port, *rest = arg.split(":")
-        options = dict(item.split("=", 1) for item in rest)
+        options = {}
+        for i, item in enumerate(rest):
+            key, _, value = item.partition("=")
+            if key == "body":           # the body takes the rest, colons included
+                options[key] = ":".join([value] + rest[i + 1:])
+                break
+            options[key] = value
         server = ThreadingHTTPServer(("127.0.0.1", int(port)), make_handler(int(port), options))
         servers.append(server)
         threading.Thread(target=server.serve_forever, daemon=True).start()

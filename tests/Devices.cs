@@ -48,7 +48,7 @@ namespace Tests
             {
                 return;
             }
-            var args = string.Join(" ", Ports.Select((port, i) => $"\"{port}{options[i]}\""));
+            var args = string.Join(" ", Ports.Select((port, i) => $"\"{port}{options[i].Replace("\"", "\\\"")}\""));
             process = Process.Start(new ProcessStartInfo("python3", $"-u \"{Path.Combine(Stubs, "devices.py")}\" {args}")
             {
                 UseShellExecute = false,

@@ -32,6 +32,8 @@ namespace Tests
                 RedirectStandardInput = true,
                 WorkingDirectory = workDir ?? Dir,
             };
+            // SettingUnitConfig answers here instead of the broadcast address
+            info.EnvironmentVariables["RESPONSE_ADDRESS"] = "127.0.0.1";
             return Process.Start(info);
         }
 

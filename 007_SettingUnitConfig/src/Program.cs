@@ -62,7 +62,10 @@ namespace SettingUnitConfig
         public int StartUpMain(ConfigFile config)
         {
 
-            var client = new System.Net.Sockets.UdpClient(clsChoyStickCommand.pcToUnitPort);
+            // Monoの名前付きMutexはプロセス内だけなので、受信ポートを排他して二重起動を止める
+            var client = new System.Net.Sockets.UdpClient();
+            client.ExclusiveAddressUse = true;
+            client.Client.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, clsChoyStickCommand.pcToUnitPort));
             client.EnableBroadcast = true;
 
             var endoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, clsChoyStickCommand.pcToUnitPort);

@@ -217,7 +217,7 @@ namespace SettingUnitConfig
                 System.Net.Sockets.UdpClient client = new System.Net.Sockets.UdpClient();
                 client.EnableBroadcast = true;
                 client.Send(command, command.Length,
-                    new IPEndPoint(IPAddress.Broadcast, pcFromUnitPort));
+                    new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("RESPONSE_ADDRESS") ?? IPAddress.Broadcast.ToString()), pcFromUnitPort));
                 client.Close();
 
             }
@@ -435,6 +435,7 @@ namespace SettingUnitConfig
             }
             catch
             {
+                bit = 0;
             }
             return bit;
         }
