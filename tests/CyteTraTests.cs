@@ -207,6 +207,23 @@ namespace Tests
 
         static FieldInfo Field(string name) => typeof(NormalMode).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
+        /// <summary>Mono refuses a write while this same process has the file open for the scan: try again.</summary>
+        static void Press(string valueFile, string value)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    File.WriteAllText(valueFile, value);
+                    return;
+                }
+                catch (IOException) when (i < 50)
+                {
+                    Thread.Sleep(5);
+                }
+            }
+        }
+
         [Fact]
         public void GpioEdgesNeedTwoEqualScansWithChatteringRemoval()
         {
@@ -217,9 +234,9 @@ namespace Tests
             var scan = port.GpioArrayMain();
             Thread.Sleep(500);
             Assert.Empty(events);
-            File.WriteAllText(unit.Gpio(27), "0");
+            Press(unit.Gpio(27), "0");
             Thread.Sleep(500);
-            File.WriteAllText(unit.Gpio(27), "1");
+            Press(unit.Gpio(27), "1");
             Thread.Sleep(500);
             Assert.Equal(new[] { (1, GpioStaticParam.GpioState.FallingEdge), (1, GpioStaticParam.GpioState.RisingEdge) },
                 events.Select(e => (e.port, e.State)));

@@ -17,7 +17,7 @@ namespace Tests
             var output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(timeoutMs))
             {
-                p.Kill();
+                Stop(p);
                 throw new TimeoutException(exe + " did not end");
             }
             return (p.ExitCode, output.Result);
@@ -25,7 +25,8 @@ namespace Tests
 
         public static Process Start(string exe, string args, string workDir = null)
         {
-            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, exe)}\" {args}")
+            // its own process group, so that the programs it starts can be stopped with it
+            var info = new ProcessStartInfo("setsid", $"mono \"{Path.Combine(Dir, exe)}\" {args}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -35,6 +36,13 @@ namespace Tests
             // SettingUnitConfig answers here instead of the broadcast address
             info.EnvironmentVariables["RESPONSE_ADDRESS"] = "127.0.0.1";
             return Process.Start(info);
+        }
+
+        /// <summary>Ends a program started here and every process it started.</summary>
+        public static void Stop(Process program)
+        {
+            try { Process.Start("kill", $"-KILL -- -{program.Id}").WaitForExit(); } catch { }
+            try { program.WaitForExit(5000); } catch { }
         }
 
         public static string TempDir()

@@ -45,11 +45,9 @@ namespace Tests
             }
             foreach (var file in Directory.GetFiles(source))
             {
-                var text = File.ReadAllText(file);
-                foreach (var port in ports)
-                {
-                    text = text.Replace(port.Key.ToString(), port.Value.ToString());
-                }
+                // one pass, so that a new port number is never replaced again
+                var text = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(file), @"\b\d{4}\b",
+                    m => ports.TryGetValue(int.Parse(m.Value), out int port) ? port.ToString() : m.Value);
                 File.WriteAllText(Path.Combine(Config, Path.GetFileName(file)), text);
             }
             var sysroot = $"-u \"{Path.Combine(Devices.Stubs, "sysroot.py")}\" \"{Root}\"";
@@ -177,11 +175,14 @@ namespace Tests
         {
             if (program != null)
             {
-                try { Process.Start("pkill", $"-P {program.Id}").WaitForExit(); } catch { }
-                try { program.Kill(); program.WaitForExit(5000); } catch { }
+                Run.Stop(program);
             }
-            try { keypad?.Kill(); } catch { }
+            try { keypad?.Kill(); keypad?.WaitForExit(5000); } catch { }
             Devices.Dispose();
+            foreach (var dir in new[] { Root, Config, ProgramDir }.Where(d => d != null))
+            {
+                try { Directory.Delete(dir, true); } catch { }
+            }
         }
     }
 }
