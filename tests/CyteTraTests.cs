@@ -234,10 +234,18 @@ namespace Tests
             var scan = port.GpioArrayMain();
             Thread.Sleep(500);
             Assert.Empty(events);
+            void WaitForEvents(int count)
+            {
+                for (int i = 0; i < 100 && events.Count < count; i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Thread.Sleep(300);
+            }
             Press(unit.Gpio(27), "0");
-            Thread.Sleep(500);
+            WaitForEvents(1);
             Press(unit.Gpio(27), "1");
-            Thread.Sleep(500);
+            WaitForEvents(2);
             Assert.Equal(new[] { (1, GpioStaticParam.GpioState.FallingEdge), (1, GpioStaticParam.GpioState.RisingEdge) },
                 events.Select(e => (e.port, e.State)));
             // the scan ends when its files are gone
