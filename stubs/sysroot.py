@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the unit's own file system and its key matrix: lays out a fake root folder with
-what the programs read and write under it (dev/shm/, opt/valraVio/, media/usb0/ and the sysfs
+what the programs read and write under it (dev/shm/, the settings folder under opt/ that
+003's ProductInfo.cs names, media/usb0/ and the sysfs
 GPIO files sys/class/gpio/{export,unexport,gpioN/direction,gpioN/value}). Not the real board.
 
 usage: sysroot.py ROOT [--keypad]
@@ -13,6 +14,7 @@ usage: sysroot.py ROOT [--keypad]
 """
 import ctypes
 import os
+import re
 import struct
 import sys
 
@@ -22,9 +24,16 @@ SCANS = [27, 22, 10, 9]
 IN_OPEN = 0x20
 
 
+def settings_folder():
+    """The settings folder under opt/ that ProductInfo writes to, read from its source."""
+    source = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "003_StartUpSwitcher", "src", "ProductInfo.cs")
+    with open(source, encoding="utf-8") as f:
+        return re.search(r"opt\{Path\.DirectorySeparatorChar\}(\w+)\{", f.read()).group(1)
+
+
 def lay_out(root):
     gpio = os.path.join(root, "sys", "class", "gpio")
-    for folder in ("dev/shm", "opt/valraVio", "media/usb0", "sys/class/gpio"):
+    for folder in ("dev/shm", "opt/" + settings_folder(), "media/usb0", "sys/class/gpio"):
         os.makedirs(os.path.join(root, folder), exist_ok=True)
     for name in ("export", "unexport"):
         open(os.path.join(gpio, name), "w").close()

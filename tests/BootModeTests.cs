@@ -103,8 +103,10 @@ namespace Tests
         {
             using (var unit = StartUpSwitcherTests.Switcher())
             {
-                Directory.CreateDirectory(unit.Root + "media/usb0/choystick");
-                File.WriteAllText(unit.Root + "media/usb0/choystick/FACTORY", "");
+                // the FACTORY file goes in the folder that holds the certification scripts
+                var folder = unit.Root + "media/usb0/" + Path.GetDirectoryName(StartUpSwitcherTests.CertificationScript);
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "FACTORY"), "");
                 unit.Hold(0, 6, 8);
                 unit.Start("StartUpSwitcher.exe");
                 unit.WaitFor("MaintenanceMode");

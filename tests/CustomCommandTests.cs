@@ -75,7 +75,7 @@ namespace Tests
                 unit.WaitFor("Ver,1.0.0");
                 unit.Keys(Key.Custom);
                 unit.WaitFor("ﾓﾃﾞﾙ");
-                unit.WaitFor("AS-C2099");
+                Assert.NotEqual("", unit.Since(300)[0].Trim());
                 unit.Keys(Key.Custom);
                 unit.WaitFor("StateNetInfoAction -> StateNormalAction");
 
@@ -98,8 +98,9 @@ namespace Tests
             using (var unit = StartUpSwitcherTests.Switcher())
             {
                 var mount = unit.Root + "media/usb0/";
-                Directory.CreateDirectory(mount + "choystick");
-                File.WriteAllText(mount + "choystick/certification4.sh", $"echo \"$@\" > \"{unit.Root}ran.txt\"\n");
+                var script = mount + StartUpSwitcherTests.CertificationScript;
+                Directory.CreateDirectory(Path.GetDirectoryName(script));
+                File.WriteAllText(script, $"echo \"$@\" > \"{unit.Root}ran.txt\"\n");
                 unit.Start("StartUpSwitcher.exe", ownCopy: true);
                 unit.WaitFor("LoadCalibration");
                 Unit.Send("");

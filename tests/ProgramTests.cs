@@ -8,7 +8,7 @@ namespace Tests
         [Fact]
         public void ModelKeyIsCertifiedOffAPi()
         {
-            var (code, output) = Run.Program("CheckModelCode.exe", "CHOY_4");
+            var (code, output) = Run.Program("CheckModelCode.exe", StartUpSwitcher.ProductInfo.camera04Model);
             Assert.Equal(0, code);
             Assert.Equal("OK", output.Trim());
         }

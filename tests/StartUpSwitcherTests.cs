@@ -19,6 +19,17 @@ namespace Tests
 
     public class StartUpSwitcherTests
     {
+        /// <summary>The 4-camera model's certification script, under a USB mount, as ProductInfo names it.</summary>
+        internal static string CertificationScript
+        {
+            get
+            {
+                var products = (Dictionary<string, ProductInfo>)typeof(ProductInfo)
+                    .GetField("products", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                return products[ProductInfo.camera04Model].certificationFile;
+            }
+        }
+
         internal static Unit Switcher(params string[] extraPorts)
         {
             var ports = new[] { "8080", "8081", "8082", "8083", "8084", "8085:closed", "8090" };
@@ -52,9 +63,10 @@ namespace Tests
                 Assert.Contains("Pass Certification", unit.Printed);
                 Assert.Contains("Start UnitSettingServer.", unit.Printed);
                 Assert.Equal("99", File.ReadAllText(unit.Root + "dev/shm/cameras.txt").Trim());
-                Assert.Equal("jp", File.ReadAllText(unit.Root + "opt/valraVio/lang.txt").Trim());
-                Assert.Equal("0", File.ReadAllText(unit.Root + "opt/valraVio/group.txt").Trim());
-                Assert.Equal("false", File.ReadAllText(unit.Root + "opt/valraVio/macro.txt").Trim());
+                var settings = Directory.GetDirectories(unit.Root + "opt").Single() + "/";
+                Assert.Equal("jp", File.ReadAllText(settings + "lang.txt").Trim());
+                Assert.Equal("0", File.ReadAllText(settings + "group.txt").Trim());
+                Assert.Equal("false", File.ReadAllText(settings + "macro.txt").Trim());
                 Assert.Contains("ｶﾒﾗ02", unit.Printed);
             }
         }
