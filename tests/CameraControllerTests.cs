@@ -191,8 +191,8 @@ namespace Tests
                     devices.Paths(devices.Ports[0]));
 
                 var failing = units["2"].CreateAileunController();
-                var error = Assert.Throws<ConnectionException>(() => failing.SelectCamera(1));
-                Assert.Equal(ConnectionException.ErrorType.AileunStatusCodeError, error.Type);
+                var error = Assert.Throws<AggregateException>(() => failing.SelectCamera(1));
+                Assert.Equal(ConnectionException.ErrorType.AileunStatusCodeError, ((ConnectionException)error.InnerException).Type);
             }
         }
 

@@ -165,10 +165,20 @@ namespace Tests
         }
 
         [Fact]
-        public void UnreachableCameraShowsStatusAndIsLogged()
+        public void UnreachableCameraAndFailingSwitcherAreLogged()
         {
-            using (var unit = Started())
+            using (var unit = Started(null, "8090:body=status=1"))
             {
+                // a switcher answering a status error is logged as a connection failure is
+                Assert.Equal("OK", Unit.Send("camera_select=2"));
+                unit.WaitFor("ｶﾒﾗ02");
+                unit.Keys(Key.Number("81"));
+                unit.Keys(Key.Custom);
+                unit.WaitFor("ｶｽﾀﾑｺﾏﾝﾄﾞ81");
+                var switcherLog = System.Xml.Linq.XDocument.Load(unit.Config + "AileunLog.xml").Root.Element("Log");
+                Assert.Equal("1", switcherLog.Element("Unit").Value);
+                Assert.Equal("8", switcherLog.Element("ErrorNo").Value);
+
                 unit.Keys(Key.Number("5"));
                 unit.Keys(Key.Camera);
                 unit.WaitFor("ｶﾒﾗ05");

@@ -86,7 +86,7 @@ namespace CameraController
                     UserID,
                     Password);
             // For example, a body of "status=0&x=1" passes, while "status=3" or "status=abc"
-            // throws AileunStatusCodeError.
+            // throws AileunStatusCodeError inside an AggregateException, as a connection failure arrives.
             var cgiResponse = resTask.Result.body.Split('&');
             foreach (var param in cgiResponse)
             {
@@ -100,11 +100,11 @@ namespace CameraController
                     }
                     catch (Exception)
                     {
-                        throw new ConnectionException(ConnectionException.ErrorType.AileunStatusCodeError, HttpStatusCode.BadRequest);
+                        throw new AggregateException(new ConnectionException(ConnectionException.ErrorType.AileunStatusCodeError, HttpStatusCode.BadRequest));
                     }
                     if (resultInt != 0)
                     {
-                        throw new ConnectionException(ConnectionException.ErrorType.AileunStatusCodeError, HttpStatusCode.BadRequest);
+                        throw new AggregateException(new ConnectionException(ConnectionException.ErrorType.AileunStatusCodeError, HttpStatusCode.BadRequest));
                     }
                 }
             }
