@@ -175,9 +175,7 @@ namespace Tests
                 unit.Keys(Key.Number("81"));
                 unit.Keys(Key.Custom);
                 unit.WaitFor("ｶｽﾀﾑｺﾏﾝﾄﾞ81");
-                var switcherLog = System.Xml.Linq.XDocument.Load(unit.Config + "AileunLog.xml").Root.Element("Log");
-                Assert.Equal("1", switcherLog.Element("Unit").Value);
-                Assert.Equal("8", switcherLog.Element("ErrorNo").Value);
+                LoggedAs(unit, "AileunLog.xml", "1", "8");
 
                 unit.Keys(Key.Number("5"));
                 unit.Keys(Key.Camera);
@@ -185,10 +183,15 @@ namespace Tests
                 unit.Keys(Key.Number("1"));
                 unit.Keys(Key.Move);
                 unit.WaitFor("ｶﾒﾗ05   ｾﾂｿﾞｸｴﾗｰ");
-                var log = System.Xml.Linq.XDocument.Load(unit.Config + "CameraLog.xml").Root.Element("Log");
-                Assert.Equal("5", log.Element("Unit").Value);
-                Assert.Equal("2", log.Element("ErrorNo").Value);
+                LoggedAs(unit, "CameraLog.xml", "5", "2");
             }
+        }
+
+        static void LoggedAs(Unit unit, string logFile, string unitNo, string errorNo)
+        {
+            var log = System.Xml.Linq.XDocument.Load(unit.Config + logFile).Root.Element("Log");
+            Assert.Equal(unitNo, log.Element("Unit").Value);
+            Assert.Equal(errorNo, log.Element("ErrorNo").Value);
         }
     }
 
