@@ -62,9 +62,9 @@ namespace Tests
         {
             using (var unit = Started())
             {
-                File.WriteAllText(unit.Gpio(17), "0");
+                unit.SetGpio(17, "0");
                 unit.WaitFor("Macro(Wait):3sec");
-                File.WriteAllText(unit.Gpio(17), "1");
+                unit.SetGpio(17, "1");
                 unit.WaitFor("Sensor2:End");
                 unit.WaitFor("Sensor1:Cancell");
                 Assert.Equal(new[] { "/io?light=on", "/io?light=off" }, unit.Devices.Paths(unit.Port(8091)));
@@ -83,7 +83,7 @@ namespace Tests
                 File.WriteAllText(setting, File.ReadAllText(setting).Replace("<EnableSensor>true", "<EnableSensor>false"));
                 unit.Start("CyteTra.exe");
                 unit.WaitFor("Start Event Loop");
-                File.WriteAllText(unit.Gpio(17), "0");
+                unit.SetGpio(17, "0");
                 unit.WaitFor("port:0 - state:FallingEdge");
                 Assert.Empty(unit.Devices.Paths(unit.Port(8091), 1000));
                 Assert.DoesNotContain("Sensor1:Exec", unit.Printed);
@@ -95,14 +95,14 @@ namespace Tests
         {
             using (var unit = Started("8093:body=EXCLUSION_CONTROL_ERROR", "8094:status=500"))
             {
-                File.WriteAllText(unit.Gpio(27), "0");
+                unit.SetGpio(27, "0");
                 unit.WaitFor("Sensor3:End");
                 Assert.Equal(Enumerable.Repeat("/io?gate=open", 4), unit.Devices.Paths(unit.Port(8093)));
                 var entry = XDocument.Load(unit.Config + "DeviceLog.xml").Root.Element("Log");
                 Assert.Equal("3 Gate 50", entry.Element("Unit").Value + " " + entry.Element("Name").Value + " " + entry.Element("ErrorNo").Value);
                 Assert.Equal("1", Read(unit.Gpio(19)));
 
-                File.WriteAllText(unit.Gpio(22), "0");
+                unit.SetGpio(22, "0");
                 unit.WaitFor("Sensor5:End");
                 Assert.Equal("500", XDocument.Load(unit.Config + "DeviceLog.xml").Root.Element("Log").Element("ErrorNo").Value);
                 var lit = Environment.TickCount;
@@ -140,7 +140,7 @@ namespace Tests
         {
             using (var unit = Started())
             {
-                File.WriteAllText(unit.Gpio(9), "0");
+                unit.SetGpio(9, "0");
                 unit.WaitFor("Press InitWebAccountBtn for 15 sec.", 20000);
                 unit.WaitFor("StateNormalAction -> StateInitWebAccountAction");
                 var seen = new HashSet<string>();
@@ -150,7 +150,7 @@ namespace Tests
                     Thread.Sleep(200);
                 }
                 Assert.Equal(new[] { "0", "1" }, seen.OrderBy(s => s));
-                File.WriteAllText(unit.Gpio(9), "1");
+                unit.SetGpio(9, "1");
                 unit.WaitFor("exec init web account");
                 unit.WaitFor("StateInitWebAccountAction -> StateNormalAction");
                 Assert.Equal("0", Read(unit.Gpio(19)));
@@ -162,11 +162,11 @@ namespace Tests
         {
             using (var unit = Started())
             {
-                File.WriteAllText(unit.Gpio(9), "0");
+                unit.SetGpio(9, "0");
                 unit.WaitFor("StateNormalAction -> StateInitWebAccountAction", 20000);
                 unit.WaitFor("timeout(pressed for more than 30 sec)", 20000);
                 unit.WaitFor("StateInitWebAccountAction -> StateNormalAction");
-                File.WriteAllText(unit.Gpio(9), "1");
+                unit.SetGpio(9, "1");
                 unit.WaitFor("port:4 - state:RisingEdge");
                 Assert.DoesNotContain("exec init web account", unit.Since(500));
             }
@@ -177,11 +177,11 @@ namespace Tests
         {
             using (var unit = Sensors())
             {
-                File.WriteAllText(unit.Gpio(9), "0");
+                unit.SetGpio(9, "0");
                 unit.Start("CyteTra.exe");
                 unit.WaitFor("Pass Certification");
                 Thread.Sleep(1200);
-                File.WriteAllText(unit.Gpio(9), "1");
+                unit.SetGpio(9, "1");
                 unit.WaitFor("InitializeBtn for");
                 Assert.True(unit.Exited(5000));
                 Assert.Equal(0, unit.ExitCode);
@@ -207,23 +207,6 @@ namespace Tests
 
         static FieldInfo Field(string name) => typeof(NormalMode).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
-        /// <summary>Mono refuses a write while this same process has the file open for the scan: try again.</summary>
-        static void Press(string valueFile, string value)
-        {
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    File.WriteAllText(valueFile, value);
-                    return;
-                }
-                catch (IOException) when (i < 50)
-                {
-                    Thread.Sleep(5);
-                }
-            }
-        }
-
         [Fact]
         public void GpioEdgesNeedTwoEqualScansWithChatteringRemoval()
         {
@@ -242,9 +225,9 @@ namespace Tests
                 }
                 Thread.Sleep(300);
             }
-            Press(unit.Gpio(27), "0");
+            unit.SetGpio(27, "0");
             WaitForEvents(1);
-            Press(unit.Gpio(27), "1");
+            unit.SetGpio(27, "1");
             WaitForEvents(2);
             Assert.Equal(new[] { (1, GpioStaticParam.GpioState.FallingEdge), (1, GpioStaticParam.GpioState.RisingEdge) },
                 events.Select(e => (e.port, e.State)));

@@ -115,7 +115,8 @@ namespace Tests
         {
             using (var unit = Server())
             {
-                var (code, output) = Run.Program("SettingUnitConfig.exe", "FileList.xml", 10000, unit.Config);
+                // after the refused bind Mono's shutdown now and then waits about 46 s for the pool thread
+                var (code, output) = Run.Program("SettingUnitConfig.exe", "FileList.xml", 60000, unit.Config);
                 Assert.Equal(0, code);
                 Assert.Equal("Start UnitSettingServer.", output.Trim());
                 Assert.NotNull(Exchange(Rm()));

@@ -146,6 +146,13 @@ namespace Tests
 
         public string Gpio(int pin) => Path.Combine(Root, "sys", "class", "gpio", "gpio" + pin, "value");
 
+        /// <summary>Writes a pin's value file in one step, so that a scan never reads it empty.</summary>
+        public void SetGpio(int pin, string value)
+        {
+            File.WriteAllText(Gpio(pin) + ".new", value);
+            File.Replace(Gpio(pin) + ".new", Gpio(pin), null);
+        }
+
         /// <summary>Sends one request to the program's local command port and returns the answer.</summary>
         public static string Send(string request, int port = 24692)
         {
