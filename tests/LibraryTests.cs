@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using PiLib.Accessor;
 using Xunit;
 
@@ -69,6 +71,33 @@ namespace Tests
             DisplayText.Save(file, texts);
             Assert.Equal("two", DisplayText.CreateCameraDictionary(file)["A"].SecondLineStr);
             Assert.Empty(DisplayText.CreateCameraDictionary(file + ".missing"));
+        }
+    }
+
+    public class DisplayTests
+    {
+        [Fact]
+        public void BlinkPhaseBlanksTheAreaOfTheTextNowShown()
+        {
+            I2CDeviceAccessor bus = null;
+            var shown = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(shown);
+            try
+            {
+                var lcd = new ACM1602NI_drv(PiMode.Emulator, ref bus);
+                lcd.DrawDisplay(new DisplayText("id", 0, "ABCDEFGH", "12345678", ""));
+                lcd.UpdateCharData(0, 0, (byte)'Z');
+                lcd.SetBlinkArea(ACM1602NI_drv.LineNo.Line1, 2, 3, 500);
+                // the phase DisplayMain flips on each pass
+                typeof(ACM1602NI_drv).GetField("blinkState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lcd, true);
+                lcd.RedrawDisplay();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.EndsWith("ZB  EFGH\n12345678\n", shown.ToString().Replace("\r", ""));
         }
     }
 

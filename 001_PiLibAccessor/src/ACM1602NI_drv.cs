@@ -101,7 +101,18 @@ namespace PiLib.Accessor
                 while (true)
                 {
                     int sptime = Environment.TickCount;
-                    RedrawDisplay();
+                    // A fresh source is made before each redraw, so a Cancel from a setter during
+                    // the redraw still cuts short the wait that follows it.
+                    blinkTimerSource = new CancellationTokenSource();
+                    try
+                    {
+                        RedrawDisplay();
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed write is shown and the next pass draws again.
+                        Console.WriteLine(e.ToString());
+                    }
                     int waittime;
                     if (isBlinked)
                     {
@@ -123,9 +134,6 @@ namespace PiLib.Accessor
 
                         try
                         {
-                            // A fresh source is made for each wait, so a Cancel only cuts short
-                            // the wait in progress.
-                            blinkTimerSource = new CancellationTokenSource();
                             int dly = waittime - ellapsedTime;
                             await Task.Delay(dly, blinkTimerSource.Token);
                         }
@@ -279,8 +287,8 @@ namespace PiLib.Accessor
 
         /// <summary>
         /// startPosi..endPosi is inclusive and must lie within the encoded line. The blinked copy
-        /// is rebuilt from the stored line string each call. blinkTime becomes the length of each
-        /// blink phase in milliseconds.
+        /// is rebuilt from the line's current data each call, with blanks over the area. blinkTime
+        /// becomes the length of each blink phase in milliseconds.
         /// </summary>
         public void SetBlinkArea(LineNo line, int startPosi, int endPosi, int blinkTime)
         {
@@ -291,20 +299,20 @@ namespace PiLib.Accessor
             else if (line == LineNo.Line1)
             {
                 isBlinked = true;
-                blinkedFirstLineData = Encoding.GetEncoding(acm1602Encode).GetBytes(firstLine);
+                blinkedFirstLineData = (byte[])firstLineData.Clone();
                 for (int i = startPosi; i <= endPosi; i++)
                 {
-                    blinkedFirstLineData[i] = (byte)execMode;
+                    blinkedFirstLineData[i] = 0x20;
                 }
                 blinkedFirstLine = Encoding.GetEncoding(acm1602Encode).GetString(blinkedFirstLineData);
             }
             else
             {
                 isBlinked = true;
-                blinkedSecondLineData = Encoding.GetEncoding(acm1602Encode).GetBytes(secondLine);
+                blinkedSecondLineData = (byte[])secondLineData.Clone();
                 for (int i = startPosi; i <= endPosi; i++)
                 {
-                    blinkedSecondLineData[i] = (byte)execMode;
+                    blinkedSecondLineData[i] = 0x20;
                 }
                 blinkedSecondLine = Encoding.GetEncoding(acm1602Encode).GetString(blinkedSecondLineData);
             }

@@ -107,8 +107,8 @@ namespace PiLib.Accessor
         {
             try
             {
-                // bakup is the previous scan and bakup2 the scan before. Both start as released
-                // (Hi).
+                // bakup is the previous scan and bakup2 the scan before (with debounce off, the
+                // previous scan as well). Both start as released (Hi).
                 List<bool> bakup = new List<bool>();
                 List<bool> bakup2 = new List<bool>();
                 //初期
@@ -125,7 +125,17 @@ namespace PiLib.Accessor
                 while (true)
                 {
                     int sptime = Environment.TickCount;
-                    var state = GetState();
+                    List<bool> state;
+                    try
+                    {
+                        state = GetState();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed read counts as no change, and scanning goes on.
+                        Console.WriteLine(ex.Message);
+                        state = bakup;
+                    }
                     for(int i =0; i< state.Count; i++)
                     {
                         // With debounce on, a port that differs from the last scan is held back.
@@ -164,8 +174,9 @@ namespace PiLib.Accessor
                             }
                         }
                     }
-                    // The history shifts by one scan. The lists are kept by reference.
-                    bakup2 = bakup;
+                    // The history shifts by one scan. The lists are kept by reference. Without
+                    // debounce, edges are judged against the previous scan only.
+                    bakup2 = chatteringRemoval ? bakup : state;
                     bakup = state;
                     int ellapsedTime = Environment.TickCount - sptime;
                     if (ellapsedTime < portScanCycle)

@@ -81,23 +81,29 @@ namespace PiLib.Accessor
         /// <param name="commnad">コマンドデータ</param>
         public void WriteCommand(byte i2cAddress,byte[] commnad)
         {
+            // The error is held and thrown after ReleaseMutex, as in the read methods.
+            IOException e = null;
+
             //排他
             i2cMutex.WaitOne();
 
             //デバイス指定
             int res = ioctl(file, I2C_SLAVE, i2cAddress);
             if (res < 0)
-               new IOException("ioclt failed: " + res);
+               e = new IOException("ioclt failed: " + res);
             else {
 
                 //書き込み
                 int write_b = write(file, commnad, commnad.Length);
                 if (write_b != commnad.Length)
-                    new IOException("write failed: " + write_b);
+                    e = new IOException("write failed: " + write_b);
             }
             // Released on every path, including the error branches, so a failed transfer never
             // leaves the bus locked.
             i2cMutex.ReleaseMutex();
+
+            if (e != null)
+                throw e;
             return;
         }
 

@@ -79,9 +79,9 @@ namespace PiLib.Accessor
             for (int i = 0; i < chCount; i++)
             {
                 calibration[i][(int)CalibrationValue.Minimum] = adMin;
-                // This is half the span, not the midpoint: (4087 - 8) / 2 = 2039, while the true
-                // midpoint is 2047; the saved calibration later replaces it.
-                calibration[i][(int)CalibrationValue.Center] = (adMax - adMin) / 2;   //範囲の半分を中央値とする
+                // The midpoint of the span: 8 + (4087 - 8) / 2 = 2047; the saved calibration later
+                // replaces it.
+                calibration[i][(int)CalibrationValue.Center] = adMin + (adMax - adMin) / 2;   //範囲の半分を中央値とする
                 calibration[i][(int)CalibrationValue.Maximum] = adMax;
 
             }
@@ -122,7 +122,7 @@ namespace PiLib.Accessor
                 if (value[j] < calibration[j][(int)CalibrationValue.Center] - stopArea)
                 {
                     // Below center the excess is scaled to 0..257 and clipped to 256. With min 8,
-                    // center 2039 and stop 203, a reading of 8 gives (1836 - 8) * 257 / 1828 =
+                    // center 2047 and stop 203, a reading of 8 gives (1844 - 8) * 257 / 1836 =
                     // 257, clipped to 256, then negated to -256.
                     angularVelocity[j] = ((calibration[j][(int)CalibrationValue.Center] - stopArea) - value[j]) * (SpeedResolution + 1) / ((calibration[j][(int)CalibrationValue.Center] - stopArea) - calibration[j][(int)CalibrationValue.Minimum]);
 
@@ -137,8 +137,8 @@ namespace PiLib.Accessor
                 //マイナス方向変位
                 if (value[j] > calibration[j][(int)CalibrationValue.Center] + stopArea)
                 {
-                    // Above center, with max 4087: a reading of 4087 gives (4087 - 2242) * 257 /
-                    // 1845 = 257, clipped to 256. A range of zero width here would divide by zero.
+                    // Above center, with max 4087: a reading of 4087 gives (4087 - 2250) * 257 /
+                    // 1837 = 257, clipped to 256. A range of zero width here would divide by zero.
                     angularVelocity[j] = (value[j] - (calibration[j][(int)CalibrationValue.Center] + stopArea)) * (SpeedResolution + 1) / (calibration[j][(int)CalibrationValue.Maximum] - (calibration[j][(int)CalibrationValue.Center] + stopArea));
                     //上限クリップ
                     if (angularVelocity[j] > SpeedResolution)
@@ -361,8 +361,8 @@ namespace PiLib.Accessor
             keyList = new List<int> { 0, 4, 8, 12 }
         };
         /// <summary>
-        /// Each multi-key is one column of the 4x4 keys 0 to 15; SequenceEqual is order-sensitive,
-        /// so matching needs multiKeyList in this ascending order.
+        /// Each multi-key is one column of the 4x4 keys 0 to 15, listed in ascending order;
+        /// multiKeyList is sorted before the compare, so the keys may be pressed in any order.
         /// </summary>
         private static readonly multiKey multi101Key = new multiKey
         {
@@ -466,7 +466,7 @@ namespace PiLib.Accessor
                 //マルチキー確認
                 foreach(multiKey item in defMultiKey)
                 {
-                    if (item.keyList.SequenceEqual(multiKeyList))
+                    if (item.keyList.SequenceEqual(multiKeyList.OrderBy(key => key)))
                     {
                         keyID = item.KeyId;
                         state = KeyState.multiKey;
@@ -648,9 +648,9 @@ namespace PiLib.Accessor
                 }
 
             }
-            catch
+            catch (Exception e)
             {
-
+                Console.WriteLine(e.ToString());
             }
             // Pins are closed only after the loop leaves through an exception.
             foreach (var item in selectorGpio)

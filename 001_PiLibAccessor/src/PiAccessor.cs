@@ -234,7 +234,16 @@ namespace PiLib.Accessor
                     int tick = Environment.TickCount;
 
                     //現在状態を読み込む
-                    data = GetState();
+                    try
+                    {
+                        data = GetState();
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed read counts as no change, and scanning goes on.
+                        Console.WriteLine(e.Message);
+                        data = backup;
+                    }
 
                     //値に異なる値についてイベント処理に送る
                     for (int i = 0; i < data.Count; i++)
@@ -261,9 +270,9 @@ namespace PiLib.Accessor
                             {
                                 //通知
                                 Console.WriteLine(string.Format("port{0} : send event({1})", i, Environment.TickCount));
-                                // Edges are judged against backup2, the value two scans back, so a
-                                // change reported here has been stable for one full cycle when
-                                // debouncing is on.
+                                // Edges are judged against backup2, the value two scans back when
+                                // debouncing is on, so a change reported here has been stable for
+                                // one full cycle.
                                 GpioEvent gpioEv = new GpioEvent { port = i };
                                 //エッジなので、変化の方向
                                 gpioEv.State = data[i] == Hi ? GpioState.RisingEdge : GpioState.FallingEdge;
@@ -292,7 +301,8 @@ namespace PiLib.Accessor
                         }
                     }
                     //二世代バックアップ
-                    backup2 = backup;
+                    // Without debouncing, edges are judged against the previous scan only.
+                    backup2 = chatteringRemoval ? backup : data;
                     // The lists are swapped, not copied; GetState returns a new list each scan, so
                     // backup and backup2 never alias data from a later read.
                     backup = data;
@@ -315,8 +325,8 @@ namespace PiLib.Accessor
 
             }catch (Exception e)
             {
-                // Any exception ends the endless loop; the task then completes with 0 and scanning
-                // stops for good.
+                // Any exception other than a failed read ends the endless loop; the task then
+                // completes with 0 and scanning stops for good.
                 Console.WriteLine(e.ToString());
             }
             return 0;
@@ -490,7 +500,16 @@ namespace PiLib.Accessor
                     int tick = Environment.TickCount;
 
                     //現在状態を読み込む
-                    data = GetState();
+                    try
+                    {
+                        data = GetState();
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed read counts as no change, and scanning goes on.
+                        Console.WriteLine(e.Message);
+                        data = backup;
+                    }
 
                     //値に異なる値についてイベント処理に送る
                     for (int i = 0; i < data.Count; i++)
@@ -540,7 +559,8 @@ namespace PiLib.Accessor
                         }
                     }
                     //二世代バックアップ
-                    backup2 = backup;
+                    // Without debouncing, edges are judged against the previous scan only.
+                    backup2 = chatteringRemoval ? backup : data;
                     backup = data;
 
                     //所要時間を計測して、サイクルタイムより短ければ休止
