@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -26,7 +27,7 @@ namespace Tests
         }
 
         const string Panasonic = "/cgi-bin/directctrl?rpan=128&rtilt=-64&rzoom=2{0}|/cgi-bin/directctrl?rpan=0&rtilt=0&rzoom=0{0}|/cgi-bin/directctrl?rpan=0&rtilt=0&rzoom=0{0}|"
-            + "/cgi-bin/camctrl?preset=5{0}|/cgi-bin/camposiset?presetset=5{0}|/cgi-bin/camctrl?af=on{0}|/cgi-bin/camctrl?focus=3{0}|/cgi-bin/camctrl?focus=-3{0}|/custom";
+            + "/cgi-bin/camctrl?preset=5{0}|/cgi-bin/camposiset?presetset=5{0}|/cgi-bin/camctrl?af=on{0}|/cgi-bin/camctrl?focus=3{0}|/cgi-bin/camctrl?focus=-3{0}|/custom|/cgi-bin/pioctrl?almtrm=no{0}";
 
         [Theory]
         [InlineData("iPRO", "")]
@@ -86,9 +87,25 @@ namespace Tests
                     Assert.Equal(ConnectionException.ErrorType.UnnecessaryCommand, e.Type);
                 }
                 Assert.Equal(HttpStatusCode.OK, await camera.ExecCustomCommand(new CustomCommand(CustomCommand.ActionType.ActionCustom, "", "", "/custom")));
+                if (channel != null)
+                {
+                    await camera.SetAux(1, true);
+                }
                 var want = channel != null ? string.Format(Panasonic, channel) : expected[maker];
                 Assert.Equal(want.Split('|'), devices.Paths(port));
             }
+        }
+
+        [Fact]
+        public void SavedListKeepsTheCredentialsWithoutAPort()
+        {
+            var camera = CameraController.Camera.CreateCameraDictionary(CameraFile(CameraXml("Sony", 8083)), 1)["1"];
+            var saved = new System.Xml.XmlDocument();
+            saved.AppendChild(saved.CreateElement("CameraList")).AppendChild(camera.getXmlElement(saved));
+            var file = Run.TempDir() + "Saved.xml";
+            saved.Save(file);
+            var loaded = CameraController.Camera.CreateCameraDictionary(file, 1)["1"];
+            Assert.Equal(("80", "admin", "pw", "Sony"), (loaded.HttpPort, loaded.UserID, loaded.Password, loaded.Maker));
         }
 
         static string Op(string request)
@@ -101,34 +118,44 @@ namespace Tests
         {
             using (var devices = new Devices(":auth=pw"))
             {
-                int port = devices.Ports[0];
-                var camera = CameraController.Camera.CreateCameraDictionary(CameraFile(CameraXml("Onvif", port)), 1)["1"].CreateCameraController();
-                Assert.Equal(HttpStatusCode.OK, await camera.MovePTZ(128, 0, 0));
-                var discovery = devices.Take(port).Where(r => Op(r) != "GetSystemDateAndTime").ToList();
-                Assert.Equal(new[] { "GetDeviceInformation", "GetCapabilities", "GetCapabilities", "GetProfiles", "GetImagingSettings", "GetMoveOptions", "ContinuousMove" },
-                    discovery.Select(Op));
-                Assert.DoesNotContain("UsernameToken", discovery[1]);
-                Assert.Contains("UsernameToken", discovery[2]);
-                Assert.StartsWith("POST /onvif/ptz_service", discovery[6]);
-                Assert.Contains("<ProfileToken>Profile_1</ProfileToken>", discovery[6]);
-                Assert.Contains("x=\"0.5\"", discovery[6]);
+                // a culture with a decimal comma leaves the XML numbers as they are
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    int port = devices.Ports[0];
+                    var camera = CameraController.Camera.CreateCameraDictionary(CameraFile(CameraXml("Onvif", port)), 1)["1"].CreateCameraController();
+                    Assert.Equal(HttpStatusCode.OK, await camera.MovePTZ(128, 0, 0));
+                    var discovery = devices.Take(port).Where(r => Op(r) != "GetSystemDateAndTime").ToList();
+                    Assert.Equal(new[] { "GetDeviceInformation", "GetCapabilities", "GetCapabilities", "GetProfiles", "GetImagingSettings", "GetMoveOptions", "ContinuousMove" },
+                        discovery.Select(Op));
+                    Assert.DoesNotContain("UsernameToken", discovery[1]);
+                    Assert.Contains("UsernameToken", discovery[2]);
+                    Assert.StartsWith("POST /onvif/ptz_service", discovery[6]);
+                    Assert.Contains("<ProfileToken>Profile_1</ProfileToken>", discovery[6]);
+                    Assert.Contains("x=\"0.5\"", discovery[6]);
 
-                Assert.Equal(HttpStatusCode.OK, await camera.SetPresetPosition(5));
-                Assert.Equal(HttpStatusCode.OK, await camera.MovePresetPosition(5));
-                var presets = devices.Take(port).Select(Op).Where(op => op != "GetSystemDateAndTime").ToList();
-                Assert.Equal(new[] { "GetPresets", "SetPreset", "GetPresets", "GotoPreset" }, presets);
-                var missing = await Assert.ThrowsAsync<ConnectionException>(() => camera.MovePresetPosition(6));
-                Assert.Equal(ConnectionException.ErrorType.UnregisteredCmd, missing.Type);
+                    Assert.Equal(HttpStatusCode.OK, await camera.SetPresetPosition(5));
+                    Assert.Equal(HttpStatusCode.OK, await camera.MovePresetPosition(5));
+                    var presets = devices.Take(port).Select(Op).Where(op => op != "GetSystemDateAndTime").ToList();
+                    Assert.Equal(new[] { "GetPresets", "SetPreset", "GetPresets", "GotoPreset" }, presets);
+                    var missing = await Assert.ThrowsAsync<ConnectionException>(() => camera.MovePresetPosition(6));
+                    Assert.Equal(ConnectionException.ErrorType.UnregisteredCmd, missing.Type);
 
-                Assert.Equal(HttpStatusCode.OK, await camera.FocusFarStart());
-                Assert.Contains("<Distance>-0.02</Distance>", devices.Take(port).Last());
-                Assert.Equal(HttpStatusCode.OK, await camera.SetAutoFocus());
-                Assert.Contains("<tt:AutoFocusMode>AUTO</tt:AutoFocusMode>", devices.Take(port).Last());
-                Assert.Equal(HttpStatusCode.OK, await camera.ExecCustomCommand(new CustomCommand(CustomCommand.ActionType.ActionCustom, "", "", "/custom")));
-                Assert.StartsWith("GET /custom", devices.Take(port).Last());
+                    Assert.Equal(HttpStatusCode.OK, await camera.FocusFarStart());
+                    Assert.Contains("<Distance>-0.02</Distance>", devices.Take(port).Last());
+                    Assert.Equal(HttpStatusCode.OK, await camera.SetAutoFocus());
+                    Assert.Contains("<tt:AutoFocusMode>AUTO</tt:AutoFocusMode>", devices.Take(port).Last());
+                    Assert.Equal(HttpStatusCode.OK, await camera.ExecCustomCommand(new CustomCommand(CustomCommand.ActionType.ActionCustom, "", "", "/custom")));
+                    Assert.StartsWith("GET /custom", devices.Take(port).Last());
 
-                var wrong = CameraController.Camera.CreateCameraDictionary(CameraFile(CameraXml("Onvif", port, password: "bad")), 1)["1"].CreateCameraController();
-                Assert.Equal(HttpStatusCode.BadRequest, await wrong.MovePTZ(128, 0, 0));
+                    var wrong = CameraController.Camera.CreateCameraDictionary(CameraFile(CameraXml("Onvif", port, password: "bad")), 1)["1"].CreateCameraController();
+                    Assert.Equal(HttpStatusCode.BadRequest, await wrong.MovePTZ(128, 0, 0));
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
             }
         }
 
@@ -152,7 +179,7 @@ namespace Tests
         [Fact]
         public async Task PanasonicAwSendsOnlyTheAxesThatChanged()
         {
-            using (var devices = new Devices(""))
+            using (var devices = new Devices("", ":status=500"))
             {
                 int port = devices.Ports[0];
                 var aw = new CameraControllerPanasonicIntegratedAw("127.0.0.1", port.ToString(), "", "", "", true, false, 1);
@@ -161,6 +188,12 @@ namespace Tests
                 await aw.MovePTZ(256, -256, -256);
                 Assert.Equal(new[] { "/cgi-bin/aw_ptz?cmd=%23PTS0101&res=1", "/cgi-bin/aw_ptz?cmd=%23Z01&res=1" }, devices.Paths(port));
                 Assert.Equal(new[] { 49, -49, 0 }, aw.GetPtzSpeed(new[] { 256, -256, 0 }));
+
+                // a request that failed is sent again
+                var failing = new CameraControllerPanasonicIntegratedAw("127.0.0.1", devices.Ports[1].ToString(), "", "", "", false, false, 1);
+                Assert.Equal(HttpStatusCode.InternalServerError, await failing.MovePTZ(256, 0, 0));
+                Assert.Equal(HttpStatusCode.InternalServerError, await failing.MovePTZ(256, 0, 0));
+                Assert.Equal(2, devices.Paths(devices.Ports[1]).Count);
             }
         }
     }

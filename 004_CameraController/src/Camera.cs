@@ -93,9 +93,10 @@ namespace CameraController
         }
         
         /// <summary>
-        /// Defaults are set before any read, so a missing element keeps the defaults for itself and
-        /// for every later field. CameraId stays null when the id attribute or any earlier element
-        /// is missing.
+        /// Defaults are set before any read. A missing HttpPort keeps port 80, as lists saved by
+        /// getXmlElement have none; any other missing element keeps the defaults for itself and for
+        /// every later field. CameraId stays null when the id attribute or any earlier element is
+        /// missing.
         /// </summary>
         public Camera(XElement camera)
         {
@@ -109,7 +110,7 @@ namespace CameraController
                 PanInversion = false;
                 TiltInversion = false;
                 IpAddress = (string)camera.Element(xmlCameraIP).Value;
-                HttpPort = (string)camera.Element(xmlHttpPort).Value;
+                HttpPort = (string)camera.Element(xmlHttpPort) ?? HttpPort;
                 UserID = (string)camera.Element(xmlUserID).Value;
                 Password = (string)camera.Element(xmlPassword).Value;
                 Maker = (string)camera.Element(xmlMaker).Value;

@@ -131,11 +131,11 @@ namespace CameraController
             var uri = "";
             if (isOpen == true)
             {
-                uri = "/cgi-bin/pioctrl?almtrm=no";
+                uri = "/cgi-bin/pioctrl?almtrm=no" + ChannelParam;
             }
             else
             {
-                uri = "/cgi-bin/pioctrl?almtrm=nc";
+                uri = "/cgi-bin/pioctrl?almtrm=nc" + ChannelParam;
             }
             return uri;
         }

@@ -124,14 +124,11 @@ namespace CameraController
         public async Task<HttpStatusCode> MovePTZ(int panSpeed, int tiltSpeed, int zoomSpeed)
         {
             var ret = HttpStatusCode.OK;
-            // The stored speeds are updated before any request is sent, so a failed request is not
-            // resent on the next identical call.
+            // The stored speeds are updated only after their request is answered OK, so a failed or
+            // thrown request is resent on the next identical call.
             var backupPan = backupPanSpeed;
             var backupTilt = backupTiltSpeed;
             var backupZoom = backupZoomSpeed;
-            backupPanSpeed = panSpeed;
-            backupTiltSpeed = tiltSpeed;
-            backupZoomSpeed = zoomSpeed;
             HttpCommandResult res;
 
             if (panSpeed != backupPan || tiltSpeed != backupTilt)
@@ -147,19 +144,34 @@ namespace CameraController
                     ret = res.status;
                     await Task.Delay(GetInterval());
                 }
+                if (ret == HttpStatusCode.OK)
+                {
+                    backupPanSpeed = panSpeed;
+                    backupTiltSpeed = tiltSpeed;
+                }
             }
             if (zoomSpeed != backupZoom)
             {   // Zoom処理
                 res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
-                // ret holds the status of the last request only, so a zoom result overwrites the
-                // pan/tilt result.
-                ret = res.status;
+                // A zoom result replaces ret only while pan/tilt went OK, so a failed pan/tilt
+                // result is the one returned.
+                if (ret == HttpStatusCode.OK)
+                {
+                    ret = res.status;
+                }
                 if (zoomSpeed == 0)
                 {
                     await Task.Delay(GetInterval());
                     res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
-                    ret = res.status;
+                    if (ret == HttpStatusCode.OK)
+                    {
+                        ret = res.status;
+                    }
                     await Task.Delay(GetInterval());
+                }
+                if (res.status == HttpStatusCode.OK)
+                {
+                    backupZoomSpeed = zoomSpeed;
                 }
             }
             return ret;

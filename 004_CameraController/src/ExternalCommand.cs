@@ -130,13 +130,16 @@ namespace CameraController
         private static string xmlPassword = "Password";
 
         /// <summary>
-        /// Blocks for up to 5000 ms; ConnectionException arrives wrapped in AggregateException
-        /// through Result.
+        /// Blocks for up to 5000 ms; ConnectionException arrives wrapped in AggregateException,
+        /// with ConnectionTimeOut when no answer came in that time.
         /// </summary>
         public HttpStatusCode ExecCommand()
         {
             var commandResult = ExecHttpCommand.ExecCommand(CmdURL, UserID, Password);
-            commandResult.Wait(5000);
+            if (!commandResult.Wait(5000))
+            {
+                throw new AggregateException(new ConnectionException(ConnectionException.ErrorType.ConnectionTimeOut, HttpStatusCode.BadRequest));
+            }
             return commandResult.Result.status;
         }
     }

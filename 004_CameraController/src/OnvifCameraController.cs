@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace CameraController
 {
@@ -117,8 +118,8 @@ namespace CameraController
         private string GetWsseSecurityUsernameToken(string username, string password)
         {
             DateTime dt = GetSystemDateAndTime();
-            // The literal 'Z' marks this as UTC. That holds only while the offset was obtained
-            // from the camera; with a zero offset this is local time labelled as UTC.
+            // The literal 'Z' marks this as UTC: the camera's UTC when its time was obtained, this
+            // machine's UTC otherwise.
             string created = dt.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
 
             string nonce = getNonce();
@@ -267,13 +268,13 @@ namespace CameraController
         {
             if (this.enableDiffTime == false)
             {
-                diffTime = TimeSpan.Zero;
+                // Without the camera's time, the offset turns local time into this machine's UTC.
+                diffTime = System.DateTime.UtcNow - System.DateTime.Now;
                 // Onvifサーバから時刻の取得
                 try
                 {
                     HttpStatusCode code = ExecHttpCommand.ExecPostCommandSync(this.shcema, this.IpAddress, this.Port, ONVIF_DEVICE_SERVICE_URL, ONVIF_SOAP_MSG_GETDATE, ONVIF_CONTENT_TYPE, "", "", out string resBody);
-                    // On a non-2xx reply or a parse error, the offset stays zero and local time is
-                    // used.
+                    // On a non-2xx reply or a parse error, the offset to this machine's UTC is kept.
                     if (code < HttpStatusCode.MultipleChoices)
                     {
                         // NameSpaceの定義、および不要なNameSpaceの削除
@@ -295,8 +296,8 @@ namespace CameraController
                 catch
                 {
                 }
-                // This is set even when the query failed or threw. In that case the offset stays
-                // zero, and the camera is not asked again until ClearCameraTime resets the flag.
+                // This is set even when the query failed or threw. In that case the offset to UTC
+                // stays, and the camera is not asked again until ClearCameraTime resets the flag.
                 this.enableDiffTime = true;
             }
 
@@ -639,8 +640,8 @@ namespace CameraController
                     XElement resmsg = this.ParseSoapResponseElemnt(resBody, "GetMoveOptionsResponse");
                     // The step size is derived from the camera's relative focus range. Any missing
                     // element lands in the catch and marks focus moves as unavailable.
-                    double minDistance = double.Parse(resmsg.Element("MoveOptions").Element("Relative").Element("Distance").Element("Min").Value);
-                    double maxDistance = double.Parse(resmsg.Element("MoveOptions").Element("Relative").Element("Distance").Element("Max").Value);
+                    double minDistance = double.Parse(resmsg.Element("MoveOptions").Element("Relative").Element("Distance").Element("Min").Value, CultureInfo.InvariantCulture);
+                    double maxDistance = double.Parse(resmsg.Element("MoveOptions").Element("Relative").Element("Distance").Element("Max").Value, CultureInfo.InvariantCulture);
                     // One step is 1% of the range. Example: Min -1, Max 1 gives 0.02 per step, so
                     // step -1 sends a distance of -0.02.
                     this.focusDistance = (maxDistance - minDistance) / 100.0;
@@ -758,9 +759,9 @@ namespace CameraController
             }
 
             double moveValue = focusDistance * step;
-            // The number is formatted with the current culture. Under a culture that uses a
-            // decimal comma, the XML value changes accordingly.
-            string ONVIF_SOAP_MSG_SET_PROFILE = "<Move xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ><Focus>" + string.Format("<Relative xmlns=\"http://www.onvif.org/ver10/schema\"><Distance>{0}</Distance></Relative >", moveValue) + "</Focus></Move>";
+            // The number is formatted with the invariant culture, so it is an XML float under any
+            // culture.
+            string ONVIF_SOAP_MSG_SET_PROFILE = "<Move xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ><Focus>" + string.Format(CultureInfo.InvariantCulture, "<Relative xmlns=\"http://www.onvif.org/ver10/schema\"><Distance>{0}</Distance></Relative >", moveValue) + "</Focus></Move>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
@@ -943,11 +944,11 @@ namespace CameraController
                     tiltSpeed *= -1;
                 }
                 // Dividing by 256 keeps 255 at about 0.996, just under the ONVIF velocity limit of
-                // 1. The values go through culture-dependent formatting like the focus distance.
+                // 1. The values are formatted with the invariant culture like the focus distance.
                 double fPanSpeed = (double)panSpeed / 256;
                 double fTiltSpeed = (double)tiltSpeed / 256;
                 double fZoomSpeed = (double)zoomSpeed / 256;
-                onvifCmd = "<ContinuousMove xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><ProfileToken>" + this.ProfileToken + "</ProfileToken><Velocity>" + string.Format("<tt:PanTilt x=\"{0}\" y=\"{1}\" />", fPanSpeed, fTiltSpeed) + string.Format("<tt:Zoom  x=\"{0}\" />", fZoomSpeed) + "</Velocity></ContinuousMove>";
+                onvifCmd = "<ContinuousMove xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><ProfileToken>" + this.ProfileToken + "</ProfileToken><Velocity>" + string.Format(CultureInfo.InvariantCulture, "<tt:PanTilt x=\"{0}\" y=\"{1}\" />", fPanSpeed, fTiltSpeed) + string.Format(CultureInfo.InvariantCulture, "<tt:Zoom  x=\"{0}\" />", fZoomSpeed) + "</Velocity></ContinuousMove>";
             }
             do
             {
