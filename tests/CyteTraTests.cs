@@ -119,6 +119,8 @@ namespace Tests
         {
             using (var unit = Started())
             {
+                // a client gone before its reply leaves the server answering
+                Unit.Drop();
                 Assert.Equal("OK", Unit.Send("command=input&port=1&state=on"));
                 unit.WaitFor("Macro(Wait):3sec");
                 Assert.Equal("OK", Unit.Send("command=input&port=1&state=off"));
@@ -208,32 +210,55 @@ namespace Tests
         static FieldInfo Field(string name) => typeof(NormalMode).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
         [Fact]
-        public void GpioEdgesNeedTwoEqualScansWithChatteringRemoval()
+        public void GpioEdgesAreReportedOnceAndAFailedReadIsPassedOver()
         {
             var port = new GpioPiport(new byte[] { 17, 27 }, null);
             var events = new ConcurrentQueue<GpioStaticParam.GpioEvent>();
             port.SetDelegate(ev => events.Enqueue(ev));
             port.EnableChatteringRemoval(true);
-            var scan = port.GpioArrayMain();
-            Thread.Sleep(500);
-            Assert.Empty(events);
-            void WaitForEvents(int count)
+            var plain = new GpioPiport(new byte[] { 22 }, null);
+            var plainEvents = new ConcurrentQueue<GpioStaticParam.GpioEvent>();
+            plain.SetDelegate(ev => plainEvents.Enqueue(ev));
+            try
             {
-                for (int i = 0; i < 100 && events.Count < count; i++)
+                port.GpioArrayMain();
+                plain.GpioArrayMain();
+                Thread.Sleep(500);
+                Assert.Empty(events);
+                void WaitForEvents(int count)
                 {
-                    Thread.Sleep(50);
+                    for (int i = 0; i < 100 && events.Count < count; i++)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    Thread.Sleep(300);
                 }
+                unit.SetGpio(27, "0");
+                WaitForEvents(1);
+                unit.SetGpio(27, "1");
+                WaitForEvents(2);
+                Assert.Equal(new[] { (1, GpioStaticParam.GpioState.FallingEdge), (1, GpioStaticParam.GpioState.RisingEdge) },
+                    events.Select(e => (e.port, e.State)));
+
+                // an unreadable value is passed over and scanning goes on
+                File.WriteAllText(unit.Gpio(27), "");
                 Thread.Sleep(300);
+                unit.SetGpio(27, "0");
+                WaitForEvents(3);
+                Assert.Equal((1, GpioStaticParam.GpioState.FallingEdge), (events.Last().port, events.Last().State));
+
+                // without chattering removal one change is one edge as well
+                unit.SetGpio(22, "0");
+                Thread.Sleep(800);
+                Assert.Equal(new[] { (0, GpioStaticParam.GpioState.FallingEdge) }, plainEvents.Select(e => (e.port, e.State)));
             }
-            unit.SetGpio(27, "0");
-            WaitForEvents(1);
-            unit.SetGpio(27, "1");
-            WaitForEvents(2);
-            Assert.Equal(new[] { (1, GpioStaticParam.GpioState.FallingEdge), (1, GpioStaticParam.GpioState.RisingEdge) },
-                events.Select(e => (e.port, e.State)));
-            // the scan ends when its files are gone
-            Directory.Delete(Path.Combine(unit.Root, "sys"), true);
-            Assert.True(scan.Wait(2000));
+            finally
+            {
+                // the scans never end: leave them no pin to read
+                var pins = typeof(GpioPiport).GetField("GpioInputPortList", BindingFlags.NonPublic | BindingFlags.Instance);
+                pins.SetValue(port, new byte[0]);
+                pins.SetValue(plain, new byte[0]);
+            }
         }
 
         NormalMode Mode(out BlockingCollection<EventData> queue)

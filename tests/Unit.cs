@@ -163,6 +163,7 @@ namespace Tests
                 {
                     using (var client = new TcpClient("127.0.0.1", port))
                     {
+                        client.ReceiveTimeout = 10000;
                         var stream = client.GetStream();
                         var data = Encoding.UTF8.GetBytes(request);
                         stream.Write(data, 0, data.Length);
@@ -175,6 +176,15 @@ namespace Tests
                 {
                     Thread.Sleep(200);
                 }
+            }
+        }
+
+        /// <summary>A client that connects to the command port and resets the connection at once.</summary>
+        public static void Drop(int port = 24692)
+        {
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                client.LingerState = new LingerOption(true, 0);
             }
         }
 

@@ -37,8 +37,7 @@ namespace CyteTra
             {
                 XDocument doc = XDocument.Load(filePath);
                 // If there is no FileList root, this is null. The constructor then throws on the
-                // first lookup and swallows the exception, so every path except ConfigFilePath
-                // stays null.
+                // first lookup, and null is returned.
                 XElement elements = doc.Element(xmlConfigFileList);
                 config = new ConfigFile(elements);
                 config.ConfigFilePath = filePath;
@@ -124,9 +123,8 @@ namespace CyteTra
         /// <param name="fileList">ファイルパスリストファイル</param>
         public ConfigFile(XElement fileList)
         {
-            // The elements are read in this order. If one element is missing, the properties
-            // before it are set and every property after it stays null, because the catch returns
-            // without an error.
+            // The elements are read in this order. A missing element throws, so the loader gives
+            // null instead of a half-filled list.
             try
             {
                 this.OperationSetting = fileList.Element(xmlOperationSetting).Value;
@@ -145,7 +143,7 @@ namespace CyteTra
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
     }

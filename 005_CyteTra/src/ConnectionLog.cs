@@ -97,13 +97,16 @@ namespace CyteTra
             try
             {
                 // FileShare.ReadWrite lets the file be opened while another handle has it open for
-                // writing, such as SaveLogFile. The stream is not disposed here.
-                FileStream fs = new FileStream(
+                // writing, such as SaveLogFile. The stream is closed once the document is read.
+                XDocument doc;
+                using (FileStream fs = new FileStream(
                     filePath,
                     FileMode.Open,
                     FileAccess.Read,
-                    FileShare.ReadWrite);
-                XDocument doc = XDocument.Load(fs);
+                    FileShare.ReadWrite))
+                {
+                    doc = XDocument.Load(fs);
+                }
                 XElement logInfos = doc.Element(xmlLogList);
 
                 // A malformed Log element does not stop the load. Its constructor swallows the

@@ -142,13 +142,12 @@ namespace CyteTra
                 configFile = System.Xml.Linq.XDocument.Load(filePath);
 
                 System.Xml.Linq.XElement macroList = configFile.Element(xmlMacroList);
-                // Only the entry whose id equals index is kept. A non-numeric id throws and stops
-                // the scan, and entries already found are returned.
+                // Only the entry whose id equals index is kept. An entry without a numeric id is
+                // passed over.
                 foreach (System.Xml.Linq.XElement macro in macroList.Elements(xmlMacro))
                 {
                     Macro item = new Macro(macro);
-                    int idx = Int32.Parse(item.MacroId);
-                    if (idx == index)
+                    if (Int32.TryParse(item.MacroId, out int idx) && idx == index)
                     {
                         Instance[idx.ToString()] = item;
                     }
@@ -187,12 +186,9 @@ namespace CyteTra
                 foreach (System.Xml.Linq.XElement macro in macroList.Elements(xmlMacro))
                 {
                     Macro item = new Macro(macro);
-                    // A non-numeric id throws here; the outer catch stops the scan, and entries
-                    // read before it stay in place.
-                    int idx = Int32.Parse(item.MacroId);
-                    // Ids outside 1..Count are ignored; a later duplicate id replaces the earlier
-                    // one.
-                    if (idx >= 1 && idx <= Count)
+                    // Ids outside 1..Count, or not numeric, are ignored; a later duplicate id
+                    // replaces the earlier one.
+                    if (Int32.TryParse(item.MacroId, out int idx) && idx >= 1 && idx <= Count)
                     {
                         Instance[idx.ToString()] = item;
                     }

@@ -158,13 +158,16 @@ namespace CyteTra
             try
             {
                 // FileShare.ReadWrite lets the file be read while another writer has it open. The
-                // stream is not disposed here.
-                System.IO.FileStream fs = new System.IO.FileStream(
+                // stream is closed once the document is read.
+                XDocument doc;
+                using (System.IO.FileStream fs = new System.IO.FileStream(
                     filePath,
                     System.IO.FileMode.Open,
                     System.IO.FileAccess.Read,
-                    System.IO.FileShare.ReadWrite);
-                XDocument doc = XDocument.Load(fs);
+                    System.IO.FileShare.ReadWrite))
+                {
+                    doc = XDocument.Load(fs);
+                }
                 XElement logInfos = doc.Element(xmlLogList);
 
                 foreach (XElement element in logInfos.Elements(xmlLog))

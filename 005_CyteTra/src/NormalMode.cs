@@ -648,7 +648,7 @@ namespace CyteTra
                             case MacroAction.ActionType.FixDevice:
                                 // Number is the device number string; a value missing from
                                 // deviceControllers throws KeyNotFoundException. The inner catch
-                                // drops it and the macro goes on to the next action.
+                                // prints it and the macro goes on to the next action.
                                 deviceController = deviceControllers[cmd.Value.Number];
                                 ExecCommand(deviceController, cmd.Value.CommandValue);
                                 break;
@@ -668,6 +668,7 @@ namespace CyteTra
                     }
                     catch (Exception e)
                     {
+                        Console.WriteLine("Sensor" + sensorInfo.MacroId + ":" + e.Message);
                     }
                 }
             }

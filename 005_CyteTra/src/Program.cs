@@ -27,9 +27,8 @@ namespace CyteTra
             try
             {
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-                // With no arguments this throws IndexOutOfRangeException, and the empty finally
-                // lets it end the process.
-                if (args[0].Equals("-v"))
+                // With no arguments the missing config file is reported below.
+                if (args.Length > 0 && args[0].Equals("-v"))
                 {
                     string version = String.Format(fileVersionInfo.ProductVersion ?? "");
                     System.Console.WriteLine(version);
@@ -64,14 +63,16 @@ namespace CyteTra
 
                 // メインプロセス
                 ConfigFile configFiles = ConfigFile.LoadConfigFile(args[0]);
-                // Blocks until StartUpMain returns. Exceptions from here on are swallowed by the
-                // empty catch.
+                // Blocks until StartUpMain returns. An exception from here on is printed and ends
+                // the process with exit code 1.
                 int ret = InternalMainAsync(configFiles).Result;
                 
                 Console.WriteLine("MainEnd.");
             }
             catch (Exception e)
             {
+                Console.WriteLine(e.ToString());
+                Environment.ExitCode = 1;
             }
         }
     }

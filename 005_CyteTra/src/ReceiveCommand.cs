@@ -108,14 +108,22 @@ namespace CyteTra
                         System.Console.WriteLine("response(" + responseString + ")");
                     }
                     //応答を送り返す
-                    handler.Send(Encoding.UTF8.GetBytes(responseString));
-                    handler.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        handler.Send(Encoding.UTF8.GetBytes(responseString));
+                        handler.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A client gone before the reply does not stop the server.
+                        Console.WriteLine(ex.ToString());
+                    }
                     handler.Close();
                 };
             }
-            catch
+            catch (Exception e)
             {
-                // no action
+                Console.WriteLine(e.ToString());
             }
             return 0;
         }

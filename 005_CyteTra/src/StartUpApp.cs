@@ -165,8 +165,11 @@ namespace CyteTra
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
+                // Read while waiting, so a command with much output never blocks on a full pipe.
+                var reading = process.StandardOutput.ReadToEndAsync();
                 process.WaitForExit(10 * 1000);
-                output = process.StandardOutput.ReadToEnd();
+                output = reading.Result;
+                process.Dispose();
             }
             return output;
         }
