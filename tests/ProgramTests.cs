@@ -22,6 +22,26 @@ namespace Tests
         }
     }
 
+    public class ConfigListTests
+    {
+        [Theory]
+        [InlineData("003_StartUpSwitcher", "StartUpSwitcher.exe", "CameraCustom")]
+        [InlineData("005_CyteTra", "CyteTra.exe", "DeviceLog")]
+        public void ListWithoutAnEntryStopsTheProgramWithAnError(string folder, string exe, string entry)
+        {
+            using (var unit = new Unit(folder, false))
+            {
+                var list = unit.Config + "FileList.xml";
+                var lines = File.ReadAllLines(list);
+                File.WriteAllLines(list, System.Array.FindAll(lines, line => !line.Contains("<" + entry + ">")));
+                unit.Start(exe);
+                Assert.True(unit.Exited(30000));
+                Assert.Equal(1, unit.ExitCode);
+                unit.WaitFor("NullReferenceException");
+            }
+        }
+    }
+
     public class StartUpMessageTests
     {
         [Fact]

@@ -76,6 +76,8 @@ namespace Tests
         {
             using (var unit = Started())
             {
+                // a client gone before its reply leaves the server answering
+                Unit.Drop();
                 Assert.Equal("OK", Unit.Send("camera_select=2"));
                 unit.WaitFor("ｶﾒﾗ02");
                 Assert.Equal("2", File.ReadAllText(unit.Root + "dev/shm/camera.txt"));
@@ -96,6 +98,8 @@ namespace Tests
         {
             using (var unit = Started())
             {
+                // four keys of a column held together make a multi-key event, which this mode passes over
+                unit.Press(300, Key.AutoFocus, Key.Digit[0], Key.Clear, Key.Camera);
                 unit.Keys(Key.Number("12"));
                 unit.WaitFor("              12");
                 unit.Keys(Key.Number("3"));
@@ -230,6 +234,20 @@ namespace Tests
                     Assert.Equal((100, KeyMatrix.KeyState.multiKey), (multi.KeyId, multi.State));
                     unit.Hold();
                     Assert.Equal(KeyMatrix.KeyState.invalid, Scan().State);
+
+                    // a column's keys pressed one by one in any order
+                    unit.Hold(14);
+                    var single = Scan();
+                    Assert.Equal((14, KeyMatrix.KeyState.pressed), (single.KeyId, single.State));
+                    unit.Hold(14, 2);
+                    Scan();
+                    unit.Hold(14, 2, 6);
+                    Scan();
+                    unit.Hold(14, 2, 6, 10);
+                    multi = Scan();
+                    Assert.Equal((102, KeyMatrix.KeyState.multiKey), (multi.KeyId, multi.State));
+                    unit.Hold();
+                    Scan();
                 }
                 finally
                 {

@@ -79,8 +79,8 @@ namespace StartUpSwitcher
             // Macro action is off unless both the auxiliary file and the Custom00 macro file
             // exist.
             isC00MacroAction = false;
-            // Entries are read in order and the first missing one stops the rest, leaving later
-            // properties null with no error shown.
+            // Entries are read in order and the first missing one throws, so the loader gives
+            // null instead of a half-filled list.
             try
             {
                 Calibration = fileList.Element(xmlCalibration).Value;
@@ -98,6 +98,7 @@ namespace StartUpSwitcher
             }
             catch (Exception)
             {
+                throw;
             }
             // DeviceLog, Auxiliary and Custom00 are optional; a missing one only disables macro
             // action.

@@ -45,9 +45,12 @@ namespace StartUpSwitcher
             try
             {
                 // FileShare.ReadWrite lets the file be read while another stream has it open for
-                // writing.
-                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XDocument doc = XDocument.Load(fs);
+                // writing. The stream is closed once the document is read.
+                XDocument doc;
+                using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    doc = XDocument.Load(fs);
+                }
                 XElement file = doc.Element(xmlLogList);
                 foreach (XElement log in file.Elements(xmlLog))
                 {

@@ -46,10 +46,8 @@ namespace StartUpSwitcher
                 foreach (XElement macro in macroList.Elements(xmlMacro))
                 {
                     Macro macroLine = new Macro(macro);
-                    // A non-numeric macro id throws and ends the whole load with what was
-                    // gathered.
-                    int macroId = int.Parse(macroLine.MacroId);
-                    if (macroId == index)
+                    // An entry without a numeric id is passed over and the rest still load.
+                    if (int.TryParse(macroLine.MacroId, out int macroId) && macroId == index)
                     {
                         // Holds at most the one macro whose id equals index; a later duplicate
                         // replaces an earlier one.
@@ -87,9 +85,9 @@ namespace StartUpSwitcher
                 foreach (XElement macro in macroList.Elements(xmlMacro))
                 {
                     Macro macroLine = new Macro(macro);
-                    int macroId = int.Parse(macroLine.MacroId);
-                    // Ids outside 1..Count are skipped; duplicates keep the last one in the file.
-                    if (macroId >= 1 && macroId <= Count)
+                    // Ids outside 1..Count, or not numeric, are skipped; duplicates keep the last
+                    // one in the file.
+                    if (int.TryParse(macroLine.MacroId, out int macroId) && macroId >= 1 && macroId <= Count)
                     {
                         dict[macroId.ToString()] = macroLine;
                     }

@@ -53,8 +53,8 @@ namespace StartUpSwitcher
 		private int selectedCameraNumber = 1;
 		/// <summary>
 		/// The array is indexed by the raw key id from the key matrix. Position matters: entry 0 is
-		/// key 1, entry 7 is key 0, and ids 12 and 13 map to EventInvalid. An id outside 0 to 19
-		/// throws in KeyEventHandler.
+		/// key 1, entry 7 is key 0, and ids 12 and 13 map to EventInvalid. KeyEventHandler drops
+		/// the multi-key ids from 100 on, which this mode has no use for.
 		/// </summary>
 		private readonly EventName[] keyEventConverter =
 		{
@@ -625,6 +625,10 @@ namespace StartUpSwitcher
 					CameraCommandException(connEx);
 				}
 			}
+			catch (KeyNotFoundException) {
+				// a group number with no group: the mutex is still let go
+				ptzMutex.ReleaseMutex();
+			}
 			return false;
 		}
 
@@ -966,6 +970,8 @@ namespace StartUpSwitcher
 		//  
 		private void KeyEventHandler(KeyMatrix.KeyEvent key)
 		{
+			if (key.KeyId >= keyEventConverter.Length)
+				return;
 			EventData ev = new EventData();
 			ev.Name = keyEventConverter[key.KeyId];
 			ev.data = key.State;

@@ -28,9 +28,8 @@ namespace StartUpSwitcher
             try {
                 var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-                // With no arguments args[0] throws, and the finally-only block lets that escape
-                // Main.
-                if (args[0].Equals("-v")) {
+                // With no arguments the missing config file is reported below.
+                if (args.Length > 0 && args[0].Equals("-v")) {
                     var sr  = string.Format(versionInfo.ProductVersion??"");
                     Console.WriteLine(sr);
                     Environment.Exit( 0);
@@ -61,7 +60,9 @@ namespace StartUpSwitcher
 
                 Console.WriteLine("MainEnd.");
             }
-            catch (Exception) {
+            catch (Exception e) {
+                Console.WriteLine(e.ToString());
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -32,8 +32,8 @@ namespace StartUpSwitcher
 
         /// <summary>
         /// Serves one request per connection: a single Receive of at most 1024 bytes, a plain-text
-        /// reply of OK, Busy or Error, then close. Any failure in setup or accept ends the server
-        /// and returns 0.
+        /// reply of OK, Busy or Error, then close. A client gone before the reply is passed over;
+        /// any failure in setup or accept is printed, ends the server and returns 0.
         /// </summary>
         public async Task<int> StartCommandServer(int port)
         {
@@ -92,12 +92,18 @@ namespace StartUpSwitcher
                     }
 
                     // send result
-                    handler.Send( Encoding.UTF8.GetBytes(responseString) );
-                    handler.Shutdown(SocketShutdown.Both);
+                    try {
+                        handler.Send( Encoding.UTF8.GetBytes(responseString) );
+                        handler.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (Exception e) {
+                        Console.WriteLine(e.ToString());
+                    }
                     handler.Close();
                 }
             }
-            catch { 
+            catch (Exception e) { 
+                Console.WriteLine(e.ToString());
             }
 
             return 0;

@@ -185,6 +185,8 @@ namespace StartUpSwitcher
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
+            // The output is drained, so a command with much output never blocks on a full pipe.
+            p.StandardOutput.ReadToEndAsync();
             p.WaitForExit(10000);
         }
     }
