@@ -117,8 +117,9 @@ namespace Tests
             {
                 // after the refused bind Mono's shutdown now and then waits about 46 s for the pool thread
                 var (code, output) = Run.Program("SettingUnitConfig.exe", "FileList.xml", 60000, unit.Config);
-                Assert.Equal(0, code);
-                Assert.Equal("Start UnitSettingServer.", output.Trim());
+                Assert.Equal(1, code);
+                Assert.StartsWith("Start UnitSettingServer.", output);
+                Assert.Contains("Address already in use", output);
                 Assert.NotNull(Exchange(Rm()));
             }
         }
@@ -153,17 +154,17 @@ namespace Tests
         }
 
         [Fact]
-        public void SubnetBitCountIsZeroForInvalidMasks()
+        public void SubnetBitCountRefusesInvalidMasks()
         {
             var bits = typeof(clsChoyStickCommand).GetMethod("getSubnetMaskBit", BindingFlags.NonPublic | BindingFlags.Static);
             int Bits(params byte[] mask) => (byte)bits.Invoke(null, new object[] { mask });
             Assert.Equal(24, Bits(255, 255, 255, 0));
             Assert.Equal(8, Bits(255, 0, 0, 0));
             Assert.Equal(30, Bits(255, 255, 255, 252));
-            Assert.Equal(0, Bits(255, 255, 0, 255));
-            Assert.Equal(0, Bits(254, 0, 0, 0));
-            Assert.Equal(0, Bits(255, 255, 255, 254));
-            Assert.Equal(0, Bits(255, 255, 255, 255));
+            Assert.Throws<TargetInvocationException>(() => Bits(255, 255, 0, 255));
+            Assert.Throws<TargetInvocationException>(() => Bits(254, 0, 0, 0));
+            Assert.Throws<TargetInvocationException>(() => Bits(255, 255, 255, 254));
+            Assert.Throws<TargetInvocationException>(() => Bits(255, 255, 255, 255));
         }
 
         [Fact]

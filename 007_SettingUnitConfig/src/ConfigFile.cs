@@ -60,7 +60,8 @@ namespace SettingUnitConfig
             }
             catch(Exception)
             {
-
+                // A missing entry makes the loader give null, not a half-filled list.
+                throw;
             }
         }
 

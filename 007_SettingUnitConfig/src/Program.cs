@@ -46,8 +46,10 @@ namespace SettingUnitConfig
                 var result = InternalMainAsync(unitSetting).Result;
                 Console.WriteLine("Finish UnitSettingServer.");
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine(e.ToString());
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -214,11 +214,13 @@ namespace SettingUnitConfig
                     command[commandLen - 1] ^= command[i];
                 }
 
-                System.Net.Sockets.UdpClient client = new System.Net.Sockets.UdpClient();
-                client.EnableBroadcast = true;
-                client.Send(command, command.Length,
-                    new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("RESPONSE_ADDRESS") ?? IPAddress.Broadcast.ToString()), pcFromUnitPort));
-                client.Close();
+                using (System.Net.Sockets.UdpClient client = new System.Net.Sockets.UdpClient())
+                {
+                    client.EnableBroadcast = true;
+                    client.Send(command, command.Length,
+                        new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("RESPONSE_ADDRESS") ?? IPAddress.Broadcast.ToString()), pcFromUnitPort));
+                    client.Close();
+                }
 
             }
             catch (Exception ex)
@@ -435,7 +437,8 @@ namespace SettingUnitConfig
             }
             catch
             {
-                bit = 0;
+                // An invalid mask is not sent: the caller answers it as an error.
+                throw;
             }
             return bit;
         }
@@ -498,6 +501,7 @@ namespace SettingUnitConfig
                 }
                 Console.WriteLine("task error " + accessUri);
             }
+            client.Dispose();
 
             return reponse.StatusCode;
         }
