@@ -241,7 +241,7 @@ namespace Tests
                     events.Select(e => (e.port, e.State)));
 
                 // an unreadable value is passed over and scanning goes on
-                File.WriteAllText(unit.Gpio(27), "");
+                unit.SetGpio(27, "");
                 Thread.Sleep(300);
                 unit.SetGpio(27, "0");
                 WaitForEvents(3);
