@@ -33,10 +33,12 @@ namespace StartUpSwitcher
         /// <summary>
         /// Serves one request per connection: a single Receive of at most 1024 bytes, a plain-text
         /// reply of OK, Busy or Error, then close. A client gone before the reply is passed over;
-        /// any failure in setup or accept is printed, ends the server and returns 0.
+        /// any failure in setup or accept is printed, closes the listening socket, ends the server
+        /// and returns 0.
         /// </summary>
         public async Task<int> StartCommandServer(int port)
         {
+            Socket listenSocket = null;
             try {
                 byte[] buf = new byte[1024];	    // メッセージ格納用
                 int record = 0;                     // 受信データ長
@@ -44,7 +46,7 @@ namespace StartUpSwitcher
                 IPEndPoint localEP  = new IPEndPoint(IPAddress.Loopback, port);  // 受信側（自分）のエンドポイント
                 bool IsLitenOn      = true;
 
-                Socket listenSocket = new Socket(
+                listenSocket = new Socket(
                     IPAddress.Any.AddressFamily,  // IPv6 or IPv4
                     SocketType.Stream,            // ストリーム型ソケットである
                     ProtocolType.Tcp);            // TCP
@@ -104,6 +106,7 @@ namespace StartUpSwitcher
             }
             catch (Exception e) { 
                 Console.WriteLine(e.ToString());
+                listenSocket?.Close();
             }
 
             return 0;

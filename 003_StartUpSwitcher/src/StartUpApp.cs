@@ -185,9 +185,12 @@ namespace StartUpSwitcher
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
-            // The output is drained, so a command with much output never blocks on a full pipe.
-            p.StandardOutput.ReadToEndAsync();
+            // The output is drained, so a command with much output never blocks on a full pipe,
+            // and the stream is closed once the output ends.
+            var output = p.StandardOutput;
+            output.ReadToEndAsync().ContinueWith(reading => output.Dispose());
             p.WaitForExit(10000);
+            p.Dispose();
         }
     }
 }

@@ -34,13 +34,14 @@ namespace CyteTra
 
         public async Task<int> StartCommandServer(int port)
         {
+            Socket socket = null;
             try
             {
                 byte[] buf = new byte[1024];
                 int record = 0;
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Loopback, port);
                 bool IsLitenOn = true;
-                Socket socket = new Socket(IPAddress.Any.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                socket = new Socket(IPAddress.Any.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 socket.Bind(localEP);
                 socket.Listen(10);
                 await Task.Delay(1000);
@@ -124,6 +125,7 @@ namespace CyteTra
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                socket?.Close();
             }
             return 0;
         }

@@ -169,6 +169,7 @@ namespace CyteTra
                 var reading = process.StandardOutput.ReadToEndAsync();
                 process.WaitForExit(10 * 1000);
                 output = reading.Result;
+                process.StandardOutput.Dispose();
                 process.Dispose();
             }
             return output;
