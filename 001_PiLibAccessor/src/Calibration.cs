@@ -19,7 +19,7 @@ namespace PiLib.Accessor
         public string UserID { get; private set; }
         public string Password { get; private set; }
         public string HttpPort { get; private set; }
-        public string ModelNmae { get; private set; }
+        public string ModelName { get; private set; }
 
         /// <summary>
         /// defData is filled in place and returned, not copied. The id attribute indexes the outer

@@ -26,7 +26,7 @@ namespace PiLib.Accessor
         /// </summary>
         public static Dictionary<string, DisplayText> CreateCameraDictionary(string filePath)
         {
-            Dictionary<string, DisplayText> diplayTextList = new Dictionary<string, DisplayText>();
+            Dictionary<string, DisplayText> displayTextList = new Dictionary<string, DisplayText>();
             try
             {
                 XElement document = XDocument.Load(filePath).Element(rootName);
@@ -34,19 +34,19 @@ namespace PiLib.Accessor
                 foreach (XElement ele in document.Elements(elementName))
                 {
                     var dispText = new DisplayText(ele);
-                    diplayTextList.Add(dispText.DisplayId, dispText);
+                    displayTextList.Add(dispText.DisplayId, dispText);
                 }
             }
             catch(Exception ex)
             {
                 Console.WriteLine(ex.Message);
             }
-            return diplayTextList;
+            return displayTextList;
         }
 
-        public DisplayText(string dispalyId, int buttonNo, string firstLine, string secondLine, string note)
+        public DisplayText(string displayId, int buttonNo, string firstLine, string secondLine, string note)
         {
-            DisplayId = dispalyId;
+            DisplayId = displayId;
             ButtonNo = buttonNo;
             FirstLineStr = firstLine;
             SecondLineStr = secondLine;
@@ -56,7 +56,7 @@ namespace PiLib.Accessor
         /// The defaults are set first, so a missing or bad element stops parsing there and leaves
         /// the remaining fields at their defaults (NoteTag "1").
         /// </summary>
-        public DisplayText(XElement displauInfo)
+        public DisplayText(XElement displayInfo)
         {
             try
             {
@@ -66,11 +66,11 @@ namespace PiLib.Accessor
                 SecondLineStr = "";
                 NoteTag = "1";
 
-                DisplayId = displauInfo.Element(xmlDisplayId).Value;
-                ButtonNo = int.Parse(displauInfo.Element(xmlButtonNo).Value);
-                FirstLineStr = displauInfo.Element(xmlFirstLineString).Value;
-                SecondLineStr = displauInfo.Element(xmlSecondLineString).Value;
-                NoteTag = displauInfo.Element(xmlNoteTag).Value;
+                DisplayId = displayInfo.Element(xmlDisplayId).Value;
+                ButtonNo = int.Parse(displayInfo.Element(xmlButtonNo).Value);
+                FirstLineStr = displayInfo.Element(xmlFirstLineString).Value;
+                SecondLineStr = displayInfo.Element(xmlSecondLineString).Value;
+                NoteTag = displayInfo.Element(xmlNoteTag).Value;
 
             }
             catch { }
@@ -87,13 +87,13 @@ namespace PiLib.Accessor
             SecondLineStr = secondLine;
         }
 
-        public void Update(DisplayText dispalyInfo)
+        public void Update(DisplayText displayInfo)
         {
-            DisplayId = dispalyInfo.DisplayId;
-            ButtonNo = dispalyInfo.ButtonNo;
-            FirstLineStr = dispalyInfo.FirstLineStr;
-            SecondLineStr = dispalyInfo.SecondLineStr;
-            NoteTag = dispalyInfo.NoteTag;
+            DisplayId = displayInfo.DisplayId;
+            ButtonNo = displayInfo.ButtonNo;
+            FirstLineStr = displayInfo.FirstLineStr;
+            SecondLineStr = displayInfo.SecondLineStr;
+            NoteTag = displayInfo.NoteTag;
         }
 
         /// <summary>

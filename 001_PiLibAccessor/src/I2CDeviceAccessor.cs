@@ -78,8 +78,8 @@ namespace PiLib.Accessor
         /// I2Cデバイスへのコマンド書き込み
         /// </summary>
         /// <param name="i2cAddress">アドレス</param>
-        /// <param name="commnad">コマンドデータ</param>
-        public void WriteCommand(byte i2cAddress,byte[] commnad)
+        /// <param name="command">コマンドデータ</param>
+        public void WriteCommand(byte i2cAddress,byte[] command)
         {
             // The error is held and thrown after ReleaseMutex, as in the read methods.
             IOException e = null;
@@ -94,8 +94,8 @@ namespace PiLib.Accessor
             else {
 
                 //書き込み
-                int write_b = write(file, commnad, commnad.Length);
-                if (write_b != commnad.Length)
+                int write_b = write(file, command, command.Length);
+                if (write_b != command.Length)
                     e = new IOException("write failed: " + write_b);
             }
             // Released on every path, including the error branches, so a failed transfer never
@@ -134,9 +134,9 @@ namespace PiLib.Accessor
             } else
             {
                 //コンフィグ要求
-                byte[] config_50nS = { config };
-                int write_b = write(file, config_50nS, config_50nS.Length);
-                if (write_b != config_50nS.Length)
+                byte[] configData = { config };
+                int write_b = write(file, configData, configData.Length);
+                if (write_b != configData.Length)
                 {
                     e = new IOException("write failed: " + write_b);
                 } else
@@ -193,9 +193,9 @@ namespace PiLib.Accessor
             else
             {
                 //コンフィグ要求
-                byte[] config_50nS = { config };
-                int write_b = write(file, config_50nS, config_50nS.Length);
-                if (write_b != config_50nS.Length)
+                byte[] configData = { config };
+                int write_b = write(file, configData, configData.Length);
+                if (write_b != configData.Length)
                 {
                     e = new IOException("write failed: " +write_b + string.Format("addr:{0:X2} config:{1:X2}", i2cAddress,config));
                 }
