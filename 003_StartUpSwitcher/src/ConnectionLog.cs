@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using System.Xml;
 using StartUpSwitcher;
 using System.IO;
+using CameraController;
 
 namespace StartUpSwitcher
 {
@@ -27,7 +28,7 @@ namespace StartUpSwitcher
         /// <summary>
         /// Error numbers listed here are never logged.
         /// </summary>
-        private static readonly int[] noRecodeError = { 7 };
+        private static readonly int[] noRecodeError = { (int)ConnectionException.ErrorType.UnnecessaryCommand };
 
         public string UnitNo { get; private set; }
         public int ErrorNo { get; private set; }

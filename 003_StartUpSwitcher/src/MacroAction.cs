@@ -7,7 +7,7 @@ namespace StartUpSwitcher
     /// </summary>
     public class MacroAction
     {
-        private static readonly string sunusedValue = "unused";
+        private static readonly string unusedValue = "unused";
         private static readonly string selCameraValue = "SelectedCamera";
         private static readonly string selDeviceValue = "SelectedDevice";
         private static readonly string fixCameraPrefix = "Camera_";
@@ -38,7 +38,7 @@ namespace StartUpSwitcher
                 {
                     // Wait requires a whole-number command; the value is only checked here, and
                     // CommandValue keeps the text.
-                    int delay = int.Parse(command);
+                    int.Parse(command);
                     Action = ActionType.Wait;
                 }
                 catch { }
@@ -57,7 +57,7 @@ namespace StartUpSwitcher
                 Number = action.Substring(fixCameraPrefix.Length);
                 try
                 {
-                    int no = int.Parse(Number);
+                    int.Parse(Number);
                     Action = ActionType.FixCamera;
                 }
                 catch { }
@@ -67,7 +67,7 @@ namespace StartUpSwitcher
                 Number = action.Substring(fixDevicePrefix.Length);
                 try
                 {
-                    int no = int.Parse(Number);
+                    int.Parse(Number);
                     Action = ActionType.FixDevice;
                 }
                 catch { }

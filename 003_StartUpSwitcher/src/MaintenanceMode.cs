@@ -71,7 +71,7 @@ namespace StartUpSwitcher
         private readonly string mentenanceStr = "ﾒﾝﾃﾅﾝｽﾓｰﾄﾞ      ";
         private readonly string inputkeyStr = "ｷｰﾆｭｳﾘｮｸﾁｭｳ     ";
         private readonly string joystickCheckStr = "ｼﾞｮｲｽﾃｨｯｸﾁｪｯｸ   ";
-        private readonly string LedCheckStr = "LCDﾁｪｯｸ         ";
+        private readonly string LcdCheckStr = "LCDﾁｪｯｸ         ";
         private readonly string emptyStr = "                ";
         /// <summary>
         /// One line of 16 bytes of character code 0xff, sent to both lines so every cell is lit
@@ -205,7 +205,7 @@ namespace StartUpSwitcher
             if (ev.Name == EventName.TimerEventActionDisplay)
             {
                 checkOrderIndex = 0;
-                DrawDisplay(LedCheckStr, LcdCheckMessage);
+                DrawDisplay(LcdCheckStr, LcdCheckMessage);
                 return StateLcdCheckAction;
             }
             return StateLcdCheckMessageAction;

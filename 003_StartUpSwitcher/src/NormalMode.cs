@@ -147,8 +147,7 @@ namespace StartUpSwitcher
 
 		public void StartSettingServer()
 		{
-			var ap1 = Assembly.GetEntryAssembly();
-			var path = ap1.Location;
+			var path = Assembly.GetEntryAssembly().Location;
 			path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
 
 			settingServer = new Process();
@@ -379,12 +378,8 @@ namespace StartUpSwitcher
 			// Blocks the calling thread until the camera answers. The result is logged against the
 			// currently selected camera and shown directly, without queuing an event.
 			task.Wait();
-			EventData ev = new EventData();
-			ev.Name = EventName.EventHTTPResponse;
-			ev.data = GetHttpStatusMessage(task.Result);
-			ev.date = DateTime.Now;
 			AddCameraLog(selectedCameraNumber, (int)task.Result);
-			SetStatusMssage(ev.data as string);
+			SetStatusMssage(GetHttpStatusMessage(task.Result));
 			return task.Result;
 		}
 
@@ -424,10 +419,7 @@ namespace StartUpSwitcher
 				Console.WriteLine(string.Format("カメラ{0}:UnnecessaryCommand", selectedCameraNumber));
 			}
 			else {
-				EventData ev = new EventData();
-				ev.Name = EventName.EventHTTPResponse;
-				ev.data = GetConnectionExceptionMessage(connEx.Type, AccessUnit.Camera);
-				SetStatusMssage(ev.data as string);
+				SetStatusMssage(GetConnectionExceptionMessage(connEx.Type, AccessUnit.Camera));
 				// UnregisteredCmd updates the status but is not written to the camera log.
 				if (connEx.Type != ConnectionException.ErrorType.UnregisteredCmd) {
 					AddCameraLog(selectedCameraNumber, (int)connEx.Type);
@@ -443,7 +435,7 @@ namespace StartUpSwitcher
 				// ptzMutex. Note that the mutex is named, so it is shared across processes.
 				if (ptzMutex.WaitOne(0)) {
 					Task<HttpStatusCode> task = selectedCamera.SetAutoFocus();
-					HttpStatusCode httpStatus = WaitHttpResponse(task);
+					WaitHttpResponse(task);
 					ptzMutex.ReleaseMutex();
 				}
 			}
@@ -464,7 +456,7 @@ namespace StartUpSwitcher
 			try {
 				if (ptzMutex.WaitOne(0)) {
 					Task<HttpStatusCode> task = selectedCamera.SetManualFocus();
-					HttpStatusCode httpStatus = WaitHttpResponse(task);
+					WaitHttpResponse(task);
 					ptzMutex.ReleaseMutex();
 				}
 			}
@@ -482,7 +474,7 @@ namespace StartUpSwitcher
 			try {
 				if (ptzMutex.WaitOne(0)) {
 					Task<HttpStatusCode> task = selectedCamera.FocusFarStart();
-					HttpStatusCode httpStatus = WaitHttpResponse(task);
+					WaitHttpResponse(task);
 					ptzMutex.ReleaseMutex();
 					// Re-arms the key repeat timer after a successful focus step, so holding the
 					// key keeps sending FocusFar at the camera's focus interval.
@@ -506,7 +498,7 @@ namespace StartUpSwitcher
 			try {
 				if(ptzMutex.WaitOne(0)) { 
 					Task<HttpStatusCode> task = selectedCamera.FocusNearStart();
-					HttpStatusCode httpStatus = WaitHttpResponse(task);
+					WaitHttpResponse(task);
 					ptzMutex.ReleaseMutex();
 					SetKeyRepeatTimer(EventName.KeyEventFocusNear, selectedCamera.GetInterval_Focus());
 				}
@@ -529,7 +521,7 @@ namespace StartUpSwitcher
 					// restart focus movement after the stop.
 					SetKeyRepeatTimer(EventName.EventInvalid, selectedCamera.GetInterval_Focus());
 					Task<HttpStatusCode> task = selectedCamera.FocusStop();
-					HttpStatusCode httpStatus = WaitHttpResponse(task);
+					WaitHttpResponse(task);
 					ptzMutex.ReleaseMutex();
 				}
 			}
@@ -662,14 +654,14 @@ namespace StartUpSwitcher
 					case MacroAction.ActionType.Wait:
 						// The wait count is in seconds and is checked for cancellation once per
 						// second. So Clear stops a long wait within about one second.
-						int cnt = int.Parse(action.Value.CommandValue);
-						int ct2 = 0;
-						Console.WriteLine($"Macro({action.Value.Action}):{cnt}sec");
-						while (ct2 < cnt) {
+						int waitSec = int.Parse(action.Value.CommandValue);
+						int waitCount = 0;
+						Console.WriteLine($"Macro({action.Value.Action}):{waitSec}sec");
+						while (waitCount < waitSec) {
 							//if キャンセル要求があるなら
 							ct.ThrowIfCancellationRequested();
 							Thread.Sleep(1000);
-							ct2++;
+							waitCount++;
 						}
 						break;
 					case MacroAction.ActionType.SelectedCamera:
@@ -800,19 +792,13 @@ namespace StartUpSwitcher
 					lastPtzTime = DateTime.Now.Ticks;
 
 					// 終了メッセージを作る
-					EventData ev = new EventData();
-					ev.Name = EventName.EventHTTPResponse;
-					ev.data = GetHttpStatusMessage(res);
-					SetStatusMssage(ev.data as string);
+					SetStatusMssage(GetHttpStatusMessage(res));
 					AddCameraLog(selectedCameraNumber, (int)res);
 					return true;
 				}
 				catch (ConnectionException connEx) {
 					// 終了メッセージを作る
-					EventData ev = new EventData();
-					ev.Name = EventName.EventHTTPResponse;
-					ev.data = GetConnectionExceptionMessage(connEx.Type, AccessUnit.Camera);
-					SetStatusMssage(ev.data as string);
+					SetStatusMssage(GetConnectionExceptionMessage(connEx.Type, AccessUnit.Camera));
 					AddCameraLog(selectedCameraNumber, (int)connEx.Type);
 					// After a failure the stored speed is treated as stopped. The next non-zero
 					// input then counts as a change, and the PTZ state can return to normal.
@@ -837,14 +823,14 @@ namespace StartUpSwitcher
 
 		private bool isPtzChangeSpeed(int[] speed)
 		{
-			int[] j1 = selectedCamera?.GetPtzSpeed(curPtzSpeed);
-			int[] j2 = selectedCamera?.GetPtzSpeed(speed);
-			if(j1 == null || j2 == null) {
+			int[] curSpeed = selectedCamera?.GetPtzSpeed(curPtzSpeed);
+			int[] newSpeed = selectedCamera?.GetPtzSpeed(speed);
+			if(curSpeed == null || newSpeed == null) {
 				return false;
 			}
 			// True when pan or tilt differ, or zoom differs, after both speeds pass through the
 			// camera's speed mapping. A null mapping means no change.
-			return !(j1[0] == j2[0] && j1[1] == j2[1]) || !(j1[2] == j2[2]);
+			return !(curSpeed[0] == newSpeed[0] && curSpeed[1] == newSpeed[1]) || !(curSpeed[2] == newSpeed[2]);
 		}
 
 		// ユニット情報を取得
@@ -1204,24 +1190,24 @@ namespace StartUpSwitcher
 				if (selectedAileun != null) {
 					switch (number) {
 					case 81:
-						var task = selectedAileun.MultiDisplay();
-						AddAileunLog(selectedAileun.UnitId, (int)task);
+						var status = selectedAileun.MultiDisplay();
+						AddAileunLog(selectedAileun.UnitId, (int)status);
 						break;
 					case 82:
-						task = selectedAileun.Sequence();
-						AddAileunLog(selectedAileun.UnitId, (int)task);
+						status = selectedAileun.Sequence();
+						AddAileunLog(selectedAileun.UnitId, (int)status);
 						break;
 					case 83:
-						task = selectedAileun.DisplayDivDown();
-						AddAileunLog(selectedAileun.UnitId, (int)task);
+						status = selectedAileun.DisplayDivDown();
+						AddAileunLog(selectedAileun.UnitId, (int)status);
 						break;
 					case 84:
-						task = selectedAileun.DisplayDivUp();
+						status = selectedAileun.DisplayDivUp();
 						// Case 81 dispatch rule: only numbers 81 to 84 map to switcher actions.
 						// Any other number returns false before the range check below, so 85 to 90
 						// report a setting error. When no switcher is linked, 81 to 84 still
 						// return true without sending anything.
-						AddAileunLog(selectedAileun.UnitId, (int)task);
+						AddAileunLog(selectedAileun.UnitId, (int)status);
 						break;
 					default:
 						return false;

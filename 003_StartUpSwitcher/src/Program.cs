@@ -30,8 +30,7 @@ namespace StartUpSwitcher
 
                 // With no arguments the missing config file is reported below.
                 if (args.Length > 0 && args[0].Equals("-v")) {
-                    var sr  = string.Format(versionInfo.ProductVersion??"");
-                    Console.WriteLine(sr);
+                    Console.WriteLine(versionInfo.ProductVersion??"");
                     Environment.Exit( 0);
                 }
 
@@ -56,7 +55,7 @@ namespace StartUpSwitcher
 
                 var config = ConfigFile.LoadConfigFile(args[0]);
                 // Blocks Main until StartUpMain finishes, since the process would otherwise end.
-                var x = InternalMainAsync(config).Result;
+                InternalMainAsync(config).Wait();
 
                 Console.WriteLine("MainEnd.");
             }

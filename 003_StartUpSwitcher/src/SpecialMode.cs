@@ -88,7 +88,7 @@ namespace StartUpSwitcher
                             break;
                     }
 
-                    ActionHandler ah1 = StateMessageAction;
+                    ActionHandler curActionHandler = StateMessageAction;
                     // The timer starts only after the action has returned, so the completion text
                     // never appears before the action ends.
                     SetActionTimer();
@@ -101,7 +101,7 @@ namespace StartUpSwitcher
                             // no events arrive.
                             if (eventList.TryTake(out EventData ev, 1000))
                             {
-                                ah1 = ah1?.Invoke(ev);
+                                curActionHandler = curActionHandler?.Invoke(ev);
                             }
                         }
                         catch (Exception e)
