@@ -26,7 +26,7 @@ IN_OPEN = 0x20
 
 def settings_folder():
     """The settings folder under opt/ that ProductInfo writes to, read from its source."""
-    source = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "003_StartUpSwitcher", "src", "ProductInfo.cs")
+    source = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "StartUpSwitcher", "src", "ProductInfo.cs")
     with open(source, encoding="utf-8") as f:
         return re.search(r"opt\{Path\.DirectorySeparatorChar\}(\w+)\{", f.read()).group(1)
 

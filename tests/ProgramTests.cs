@@ -25,7 +25,7 @@ namespace Tests
     public class ConfigListTests
     {
         [Theory]
-        [InlineData("003_StartUpSwitcher", "StartUpSwitcher.exe", "CameraCustom")]
+        [InlineData("StartUpSwitcher", "StartUpSwitcher.exe", "CameraCustom")]
         [InlineData("005_CyteTra", "CyteTra.exe", "DeviceLog")]
         public void ListWithoutAnEntryStopsTheProgramWithAnError(string folder, string exe, string entry)
         {

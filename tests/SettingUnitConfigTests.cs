@@ -15,7 +15,7 @@ namespace Tests
 
         static Unit Server(string webPage = "8080")
         {
-            var unit = new Unit("003_StartUpSwitcher", false, webPage);
+            var unit = new Unit("StartUpSwitcher", false, webPage);
             unit.Start("SettingUnitConfig.exe");
             unit.WaitFor("Start UnitSettingServer.");
             System.Threading.Thread.Sleep(1000);

@@ -33,7 +33,7 @@ namespace Tests
         internal static Unit Switcher(params string[] extraPorts)
         {
             var ports = new[] { "8080", "8081", "8082", "8083", "8084", "8085:closed", "8090" };
-            return new Unit("003_StartUpSwitcher", true, ports.Where(p => !extraPorts.Any(e => e.Split(':')[0] == p.Split(':')[0])).Concat(extraPorts).ToArray());
+            return new Unit("StartUpSwitcher", true, ports.Where(p => !extraPorts.Any(e => e.Split(':')[0] == p.Split(':')[0])).Concat(extraPorts).ToArray());
         }
 
         internal static Unit Started(Action<Unit> before = null, params string[] extraPorts)
@@ -204,7 +204,7 @@ namespace Tests
         [Fact]
         public void KeypadGivesPressReleaseLongPressAndMultiKey()
         {
-            using (var unit = new Unit("003_StartUpSwitcher", true))
+            using (var unit = new Unit("StartUpSwitcher", true))
             {
                 PiGpioHelper.SetSystemPath(unit.Root);
                 try

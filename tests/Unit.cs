@@ -25,7 +25,7 @@ namespace Tests
         private readonly List<string> output = new List<string>();
         private int cursor;
 
-        /// <param name="folder">the program's folder, e.g. 003_StartUpSwitcher</param>
+        /// <param name="folder">the program's folder, e.g. StartUpSwitcher</param>
         /// <param name="configPorts">the config's device ports, each served by devices.py ("PORT:options")</param>
         public Unit(string folder, bool withKeypad, params string[] configPorts)
         {
