@@ -24,7 +24,7 @@ namespace CameraController
         public string UserID { get; private set; }
         public string Password { get; private set; }
         public string HttpPort { get; private set; }
-        public string ModelNmae { get; private set; }
+        public string ModelName { get; private set; }
 
         /// <summary>
         /// Always returns exactly Count entries keyed "1" to "Count", so callers can index any
@@ -34,7 +34,7 @@ namespace CameraController
         public static Dictionary<string, Aileun> CreateAileunDictionary(string filePath, int Count)
         {
             var i = 0;
-            var AileunDictionary = new Dictionary<string, Aileun>();
+            var aileunDictionary = new Dictionary<string, Aileun>();
             try
             {
                 foreach (var data in XDocument.Load(filePath).Element(xmlAileunList).Elements(xmlAileun))
@@ -43,16 +43,16 @@ namespace CameraController
                     // Stops at Count so the key range never exceeds it. For example, with Count 4
                     // and six elements in the file, only the first four are kept.
                     if (i > Count) { break; }
-                    var Aileun = new Aileun(data);
-                    AileunDictionary.Add(i.ToString(), Aileun);
+                    var aileun = new Aileun(data);
+                    aileunDictionary.Add(i.ToString(), aileun);
                 }
                 // Pads the remaining slots with blank units. For example, with Count 4 and two
                 // elements in the file, keys "3" and "4" get blank units.
                 while (i < Count)
                 {   // Adds blank data if all the camera is not found
                     i++;
-                    var Aileun = new Aileun("", "", "", "");
-                    AileunDictionary.Add(i.ToString(), Aileun);
+                    var aileun = new Aileun("", "", "", "");
+                    aileunDictionary.Add(i.ToString(), aileun);
                 }
             }
             catch (Exception ex)
@@ -63,11 +63,11 @@ namespace CameraController
                 while (i < Count)
                 {
                     i++;
-                    var Aileun = new Aileun("", "", "", "");
-                    AileunDictionary.Add(i.ToString(), Aileun);
+                    var aileun = new Aileun("", "", "", "");
+                    aileunDictionary.Add(i.ToString(), aileun);
                 }
             }
-            return AileunDictionary;
+            return aileunDictionary;
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace CameraController
             UserID = id;
             Password = pass;
             HttpPort = port;
-            ModelNmae = "";
+            ModelName = "";
         }
 
         /// <summary>
@@ -95,13 +95,13 @@ namespace CameraController
                 UserID = "";
                 Password = "";
                 HttpPort = "";
-                IpAddress = (string)aileun.Element(xmlCameraIP).Value;
-                UserID = (string)aileun.Element(xmlUserID).Value;
-                Password = (string)aileun.Element(xmlPassword).Value;
-                HttpPort = (string)aileun.Element(xmlHttpPort).Value;
+                IpAddress = aileun.Element(xmlCameraIP).Value;
+                UserID = aileun.Element(xmlUserID).Value;
+                Password = aileun.Element(xmlPassword).Value;
+                HttpPort = aileun.Element(xmlHttpPort).Value;
                 // The id attribute is read last, so a missing or non-numeric id leaves UnitId at 0
                 // but keeps the connection fields.
-                UnitId = int.Parse((string)aileun.Attribute(xmlAttribute).Value);
+                UnitId = int.Parse(aileun.Attribute(xmlAttribute).Value);
             }
             catch (Exception) { }
         }
@@ -146,8 +146,7 @@ namespace CameraController
 
         public AileunController CreateAileunController()
         {
-            var aileunController = new AileunController(IpAddress, UserID, Password, HttpPort, UnitId);
-            return aileunController;
+            return new AileunController(IpAddress, UserID, Password, HttpPort, UnitId);
         }
     }
 }

@@ -16,13 +16,13 @@ namespace CameraController
         public string HttpPort { get; set; }
         public string ModelName { get; set; }
 
-        private readonly string selectCameraUrli = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=CamNum&value={0}";
+        private readonly string selectCameraUri = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=CamNum&value={0}";
         private readonly string multiDisplayUri = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=Enter";
         private readonly string displayDivUpUri = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=Split&value=4";
         private readonly string displayDivDownUri = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=Split&value=5";
         private readonly string sequenceUri = "/cgi-bin/aileun_home/AileHttpCtrlCom.pl?type=sys&sendkey=Left";
 
-        private readonly string shcema = "http";
+        private readonly string scheme = "http";
 
         public AileunController(string ipAddr, string username, string password, string httpport, int unitId)
         {
@@ -44,7 +44,7 @@ namespace CameraController
 
         private string GetUri_SelectCamera(int chNumber)
         {
-            return string.Format(selectCameraUrli, chNumber);
+            return string.Format(selectCameraUri, chNumber);
         }
 
         public HttpStatusCode SelectCamera(int cameraNumber)
@@ -79,7 +79,7 @@ namespace CameraController
         internal HttpStatusCode ExecCommand(string PathAndQuery)
         {
             var resTask = ExecHttpCommand.ExecCommand(
-                    shcema,
+                    scheme,
                     IpAddress,
                     HttpPort,
                     PathAndQuery,

@@ -27,7 +27,7 @@ namespace CameraController
         public string UserID { get; private set; }
         public string Password { get; private set; }
         public string Maker { get; private set; }
-        public string ModelNmae { get; private set; }
+        public string ModelName { get; private set; }
         public string CameraId { get; private set; }
         public bool PanInversion { get; private set; }
         public bool TiltInversion { get; private set; }
@@ -81,7 +81,7 @@ namespace CameraController
             this.UserID = id;
             this.Password = pass;
             this.Maker = maker;
-            this.ModelNmae = "";
+            this.ModelName = "";
             this.PanInversion = false;
             this.TiltInversion = false;
             try
@@ -109,16 +109,16 @@ namespace CameraController
                 Maker = "";
                 PanInversion = false;
                 TiltInversion = false;
-                IpAddress = (string)camera.Element(xmlCameraIP).Value;
+                IpAddress = camera.Element(xmlCameraIP).Value;
                 HttpPort = (string)camera.Element(xmlHttpPort) ?? HttpPort;
-                UserID = (string)camera.Element(xmlUserID).Value;
-                Password = (string)camera.Element(xmlPassword).Value;
-                Maker = (string)camera.Element(xmlMaker).Value;
-                CameraId = (string)camera.Attribute(xmlAttribute).Value;
+                UserID = camera.Element(xmlUserID).Value;
+                Password = camera.Element(xmlPassword).Value;
+                Maker = camera.Element(xmlMaker).Value;
+                CameraId = camera.Attribute(xmlAttribute).Value;
                 // The inversion elements are read last, so files without them still load the
                 // connection fields.
-                PanInversion = bool.Parse((string)camera.Element(xmlPanInversion).Value);
-                TiltInversion = bool.Parse((string)camera.Element(xmlTiltInversion).Value);
+                PanInversion = bool.Parse(camera.Element(xmlPanInversion).Value);
+                TiltInversion = bool.Parse(camera.Element(xmlTiltInversion).Value);
             }
             catch (Exception) { }
 
@@ -173,63 +173,63 @@ namespace CameraController
             ICameraControllCgi cgi;
             if (Maker.Equals("iPRO"))
             {
-                cgi = new CameraControllerIPro(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerIPro(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             } else if (Maker.Equals("Panasonic1"))
             {
-                cgi = new CameraControllerPanasonic(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerPanasonic(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Panasonic2"))
             {
-                cgi = new CameraControllerPanasonic(ModelNmae, PanInversion, TiltInversion, 2);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerPanasonic(ModelName, PanInversion, TiltInversion, 2);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Panasonic3"))
             {
-                cgi = new CameraControllerPanasonic(ModelNmae, PanInversion, TiltInversion, 3);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerPanasonic(ModelName, PanInversion, TiltInversion, 3);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Panasonic4"))
             {
-                cgi = new CameraControllerPanasonic(ModelNmae, PanInversion, TiltInversion, 4);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerPanasonic(ModelName, PanInversion, TiltInversion, 4);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("PanasonicIntegrated"))
             {
-                cgi = new CameraControllerPanasonicIntegrated(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerPanasonicIntegrated(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("PanasonicIntegratedAw"))
             {
                 // This maker and Onvif build their own controller types instead of wrapping a
                 // command set in CameraController.
-                camera = new CameraControllerPanasonicIntegratedAw(IpAddress, HttpPort, UserID, Password, ModelNmae, PanInversion, TiltInversion, 1);
+                camera = new CameraControllerPanasonicIntegratedAw(IpAddress, HttpPort, UserID, Password, ModelName, PanInversion, TiltInversion, 1);
             }
             else if (Maker.Equals("Axis"))
             {
-                cgi = new CameraControllerAxis(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerAxis(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Sony"))
             {
-                cgi = new CameraControllerSony(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerSony(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Toa"))
             {
-                cgi = new CameraControllerToa(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerToa(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Jvc"))
             {
-                cgi = new CameraControllerJvc(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerJvc(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Mikami"))
             {
-                cgi = new CameraControllerMikami(ModelNmae, PanInversion, TiltInversion, 1);
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                cgi = new CameraControllerMikami(ModelName, PanInversion, TiltInversion, 1);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             else if (Maker.Equals("Onvif"))
             {
@@ -237,7 +237,7 @@ namespace CameraController
             } else
             {
                 cgi = new CameraControllerUnknown();
-                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelNmae, cgi);
+                camera = new CameraController(IpAddress, HttpPort, UserID, Password, ModelName, cgi);
             }
             return camera;
         }

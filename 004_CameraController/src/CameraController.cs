@@ -17,7 +17,7 @@ namespace CameraController
         public string Password { get; set; }
         public string ModelName { get; set; }
 
-        private readonly string shcema = "http";
+        private readonly string scheme = "http";
 
         public ICameraControllCgi CgiCommand;
 
@@ -46,7 +46,7 @@ namespace CameraController
         public async Task<HttpStatusCode> MovePTZ(int panSpeed, int tiltSpeed, int zoomSpeed)
         {
             var res = (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_MovePtz(panSpeed, tiltSpeed, zoomSpeed),
                 UserID, Password)).status;
             // A stop request (all speeds 0) is sent a second time, with the command-set interval
@@ -56,7 +56,7 @@ namespace CameraController
             {
                 await Task.Delay(this.CgiCommand.GetInterval());
                 res = (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_MovePtz(panSpeed, tiltSpeed, zoomSpeed),
                 UserID, Password)).status;
                 await Task.Delay(this.CgiCommand.GetInterval());
@@ -74,7 +74,7 @@ namespace CameraController
         public async Task<HttpStatusCode> OneShotPTZ(int panSpeed, int tiltSpeed, int zoomSpeed)
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_OneShotPtz(panSpeed, tiltSpeed, zoomSpeed),
                 UserID, Password)).status;
         }
@@ -87,7 +87,7 @@ namespace CameraController
         public async Task<HttpStatusCode> MovePresetPosition(int presetNumber)
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_MovePresetPosition(presetNumber),
                 UserID, Password)).status;
         }
@@ -100,7 +100,7 @@ namespace CameraController
         public async Task<HttpStatusCode> SetPresetPosition(int presetNumber)
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_SetPresetPosition(presetNumber),
                 UserID, Password)).status;
         }
@@ -115,7 +115,7 @@ namespace CameraController
         public async Task<HttpStatusCode> SetAutoFocus()
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_AutoFocus(),
                 UserID, Password)).status;
         }
@@ -137,7 +137,7 @@ namespace CameraController
         public async Task<HttpStatusCode> FocusFarStart()
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_FocusFar(),
                 UserID, Password)).status;
         }
@@ -148,7 +148,7 @@ namespace CameraController
         public async Task<HttpStatusCode> FocusNearStart()
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_FocusNear(),
                 UserID, Password)).status;
         }
@@ -161,14 +161,14 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnnecessaryCommand, HttpStatusCode.NotFound);
             }
             var ret = await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 cgi,
                 UserID, Password);
             // Stop is sent twice, with the interval between and after, just as a PTZ stop is. Only
             // the second status is returned.
             await Task.Delay(this.CgiCommand.GetInterval());
             ret = await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 cgi,
                 UserID, Password);
             await Task.Delay(this.CgiCommand.GetInterval());
@@ -211,7 +211,7 @@ namespace CameraController
             if (!cgiStr.Equals(""))
             {
                 status = (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 cgiStr,
                 UserID, Password)).status;
             }
@@ -231,7 +231,7 @@ namespace CameraController
         public async Task<HttpStatusCode> SetAux(int ch, bool isOpen)
         {
             return (await ExecHttpCommand.ExecCommand(
-                shcema, IpAddress, Port,
+                scheme, IpAddress, Port,
                 CgiCommand.GetUri_Aux(ch, isOpen),
                 UserID, Password)).status;
         }

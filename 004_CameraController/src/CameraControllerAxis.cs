@@ -14,7 +14,7 @@ namespace CameraController
 
         public string Maker { get; }
 
-        private readonly string moveCameraPtzUrli = "/axis-cgi/com/ptz.cgi?continuouspantiltmove={0},{1}&continuouszoommove={2}";
+        private readonly string moveCameraPtzUri = "/axis-cgi/com/ptz.cgi?continuouspantiltmove={0},{1}&continuouszoommove={2}";
         private readonly string movePresetUri = "/axis-cgi/com/ptz.cgi?gotoserverpresetno={0}&speed=100";
         private readonly string moveHomePosition = "/axis-cgi/com/ptz.cgi?move=home";
         private readonly string setPresetUri = "/axis-cgi/com/ptzconfig.cgi?setserverpresetno={0}";
@@ -33,7 +33,7 @@ namespace CameraController
 
         public string GetUri_AutoFocus()
         {
-            return string.Format(autoFocusUri);
+            return autoFocusUri;
         }
 
         public string GetUri_FocusFar()
@@ -111,8 +111,7 @@ namespace CameraController
             var moveLeftRightCameraPtz = panSpeed * 100 / 256;
             var moveUpDownCameraPtz = tiltSpeed * 100 / 256;
             var moveWideTeleCameraPtz = zoomSpeed * 100 / 256;
-            var cgi = string.Format(moveCameraPtzUrli, moveLeftRightCameraPtz, moveUpDownCameraPtz, moveWideTeleCameraPtz);
-            return cgi;
+            return string.Format(moveCameraPtzUri, moveLeftRightCameraPtz, moveUpDownCameraPtz, moveWideTeleCameraPtz);
         }
 
         public string GetUri_SetPresetPosition(int presetNumber)

@@ -32,7 +32,7 @@ namespace CameraController
 
             // Tilt is negated after the inversion option, so with TiltInversion off an upward
             // input of 100 is sent as rtilt=-100.
-            return String.Format(moveCameraPtzUrli, panSpeed, -tiltSpeed, z, ChannelParam);
+            return String.Format(moveCameraPtzUri, panSpeed, -tiltSpeed, z, ChannelParam);
         }
         public string GetUri_OneShotPtz(int panSpeed, int tiltSpeed, int zoomSpeed)
         {
@@ -180,7 +180,7 @@ namespace CameraController
         /// The doubled braces inside these interpolated strings leave single {0} and {1}
         /// placeholders for String.Format to fill later.
         /// </summary>
-        protected readonly string moveCameraPtzUrli = $"/cgi-bin/directctrl?rpan={{0}}&rtilt={{1}}&rzoom={{2}}{{3}}";
+        protected readonly string moveCameraPtzUri = $"/cgi-bin/directctrl?rpan={{0}}&rtilt={{1}}&rzoom={{2}}{{3}}";
         readonly string movePresetUri = $"/cgi-bin/camctrl?preset={{0}}{{1}}";
         readonly string setPresetUri = $"/cgi-bin/camposiset?presetset={{0}}{{1}}";
         readonly string autoFocusUri = $"/cgi-bin/camctrl?af=on{{0}}";

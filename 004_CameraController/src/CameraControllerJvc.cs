@@ -13,7 +13,7 @@ namespace CameraController
         public bool TiltInversion { get; set; }
         public int Channel { get; set; }
         public string Maker { get; }
-        readonly string moveCameraPtzUrli = $"/api/param?{{0}}&{{1}}&{{2}}";
+        readonly string moveCameraPtzUri = $"/api/param?{{0}}&{{1}}&{{2}}";
         readonly string movePresetUri = $"/api/param?camera.position({{0}}).status=goto";
         readonly string moveHomePosition = $"/api/param?camera.position(0).status=goto";
         readonly string setPresetUri = $"/api/param?camera.position({{0}}).status=save";
@@ -24,8 +24,7 @@ namespace CameraController
 
         public string GetUri_AutoFocus()
         {
-            // autoFocusUri has no placeholders, so formatting returns it unchanged.
-            return string.Format(autoFocusUri);
+            return autoFocusUri;
         }
         public string GetUri_FocusFar()
         {
@@ -118,7 +117,7 @@ namespace CameraController
 
             // All three axes go out in one request, so any axis not being driven gets an explicit
             // stop.
-            return String.Format(moveCameraPtzUrli, panParam, tiltParam, zoomParam);
+            return String.Format(moveCameraPtzUri, panParam, tiltParam, zoomParam);
         }
         public string GetUri_SetPresetPosition(int presetNumber)
         {

@@ -29,7 +29,7 @@ namespace CameraController
             // 255 sends 3.
             var z = zoomSpeed / 64;
             // Tilt is negated after inversion, so an upward input becomes a negative rtilt.
-            return string.Format(moveCameraPtzUrli, panSpeed, -tiltSpeed, z, ChannelParam);
+            return string.Format(moveCameraPtzUri, panSpeed, -tiltSpeed, z, ChannelParam);
         }
         public string GetUri_OneShotPtz(int panSpeed, int tiltSpeed, int zoomSpeed)
         {
@@ -169,7 +169,7 @@ namespace CameraController
             Maker = string.Format("Panasonic{0}", ch);
         }
 
-        protected readonly string moveCameraPtzUrli = $"/cgi-bin/directctrl?rpan={{0}}&rtilt={{1}}&rzoom={{2}}{{3}}";
+        protected readonly string moveCameraPtzUri = $"/cgi-bin/directctrl?rpan={{0}}&rtilt={{1}}&rzoom={{2}}{{3}}";
         readonly string movePresetUri = $"/cgi-bin/camctrl?preset={{0}}{{1}}";
         readonly string setPresetUri = $"/cgi-bin/camposiset?presetset={{0}}{{1}}";
         readonly string autoFocusUri = $"/cgi-bin/camctrl?af=on{{0}}";

@@ -19,7 +19,7 @@ namespace CameraController
             var z = zoomSpeed / 64;
             // Unlike the base class, pan is negated and tilt is not, so the axis sign conventions
             // are swapped.
-            return string.Format(moveCameraPtzUrli, -panSpeed, tiltSpeed, z, ChannelParam);
+            return string.Format(moveCameraPtzUri, -panSpeed, tiltSpeed, z, ChannelParam);
         }
 
         public override string GetUri_MenuAction(string action)

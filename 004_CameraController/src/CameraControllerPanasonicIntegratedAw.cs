@@ -23,7 +23,7 @@ namespace CameraController
         public bool TiltInversion { get; set; }
         public int Channel { get; set; }
         public string Maker { get; }
-        readonly string shcema = "http";
+        readonly string scheme = "http";
 
         public CameraControllerPanasonicIntegratedAw(string ipAddr, string port, string username, string password, string modelname, bool panInv, bool tiltInv, int ch)
         {
@@ -133,14 +133,14 @@ namespace CameraController
 
             if (panSpeed != backupPan || tiltSpeed != backupTilt)
             {   // Pan/Tilt処理
-                res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MovePt(panSpeed, tiltSpeed), UserID, Password);
+                res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, GetUri_MovePt(panSpeed, tiltSpeed), UserID, Password);
                 ret = res.status;
                 // A stop is sent twice with a wait before and after, adding two intervals of delay
                 // to each stop.
                 if (panSpeed == 0 && tiltSpeed == 0)
                 {
                     await Task.Delay(GetInterval());
-                    res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MovePt(panSpeed, tiltSpeed), UserID, Password);
+                    res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, GetUri_MovePt(panSpeed, tiltSpeed), UserID, Password);
                     ret = res.status;
                     await Task.Delay(GetInterval());
                 }
@@ -152,7 +152,7 @@ namespace CameraController
             }
             if (zoomSpeed != backupZoom)
             {   // Zoom処理
-                res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
+                res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
                 // A zoom result replaces ret only while pan/tilt went OK, so a failed pan/tilt
                 // result is the one returned.
                 if (ret == HttpStatusCode.OK)
@@ -162,7 +162,7 @@ namespace CameraController
                 if (zoomSpeed == 0)
                 {
                     await Task.Delay(GetInterval());
-                    res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
+                    res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, GetUri_MoveZoom(zoomSpeed), UserID, Password);
                     if (ret == HttpStatusCode.OK)
                     {
                         ret = res.status;
@@ -187,37 +187,37 @@ namespace CameraController
         public async Task<HttpStatusCode> MovePresetPosition(int presetNumber)
         {
             var uri = GetUri_MovePresetPosition(presetNumber);
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> SetPresetPosition(int presetNumber)
         {
             var uri = GetUri_SetPresetPosition(presetNumber);
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> SetAutoFocus()
         {
             var uri = GetUri_AutoFocus();
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> SetManualFocus()
         {
             var uri = GetUri_ManualFocus();
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> FocusFarStart()
         {
             var uri = GetUri_FocusFar();
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> FocusNearStart()
         {
             var uri = GetUri_FocusNear();
-            var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, uri, UserID, Password);
+            var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, uri, UserID, Password);
             return res.status;
         }
         public async Task<HttpStatusCode> FocusStop()
@@ -230,9 +230,9 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnnecessaryCommand, HttpStatusCode.NotFound);
             }
             // The focus stop is sent twice, with a wait of one interval after each send.
-            var ret = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, cgi, UserID, Password);
+            var ret = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, cgi, UserID, Password);
             await Task.Delay(GetInterval());
-            ret = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, cgi, UserID, Password);
+            ret = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, cgi, UserID, Password);
             await Task.Delay(GetInterval());
             return ret.status;
         }
@@ -243,7 +243,7 @@ namespace CameraController
             // instead of returning BadRequest.
             if (command.Type == CustomCommand.ActionType.ActionCustom && command.Command.Length > 0)
             {
-                var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, command.Command, UserID, Password);
+                var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, command.Command, UserID, Password);
                 ret = res.status;
             }
             else
@@ -259,7 +259,7 @@ namespace CameraController
             // called on it.
             if (!cgiStr.Equals(""))
             {
-                var res = await ExecHttpCommand.ExecCommand(shcema, IpAddress, Port, cgiStr, UserID, Password);
+                var res = await ExecHttpCommand.ExecCommand(scheme, IpAddress, Port, cgiStr, UserID, Password);
                 ret = res.status;
             }
             else

@@ -11,7 +11,7 @@ namespace CameraController
         public int Channel { get; set; }
         public string Maker { get; }
 
-        private readonly string moveCameraPtzUrli = "/command/ptzf.cgi?ContinuousPanTiltZoom={0},{1},{2}";
+        private readonly string moveCameraPtzUri = "/command/ptzf.cgi?ContinuousPanTiltZoom={0},{1},{2}";
         private readonly string movePresetUri = "/command/presetposition.cgi?PresetCall={0}";
         private readonly string setPresetUri = "/command/presetposition.cgi?PresetSet={0},Preset{0}";
         private readonly string autoFocusUri = "/command/camera.cgi?FocusMode=auto";
@@ -40,7 +40,7 @@ namespace CameraController
                 tiltSpeed *= -1;
             }
             var speed = GetPtzSpeed(new int[] { panSpeed, tiltSpeed, zoomSpeed });
-            return string.Format(moveCameraPtzUrli, speed[0], speed[1], speed[2]);
+            return string.Format(moveCameraPtzUri, speed[0], speed[1], speed[2]);
         }
         public string GetUri_OneShotPtz(int panSpeed, int tiltSpeed, int zoomSpeed) { return ""; }
         public string GetUri_MovePresetPosition(int presetNumber) { return string.Format(movePresetUri, presetNumber); }

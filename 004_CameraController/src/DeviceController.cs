@@ -15,7 +15,7 @@ namespace CameraController
         public string Password { get; set; }
         public string HttpPort { get; set; }
 
-        private readonly string shcema = "http";
+        private readonly string scheme = "http";
 
         public DeviceController(string ipAddr, string username, string password, string httpport, int unitId)
         {
@@ -29,7 +29,7 @@ namespace CameraController
 
         public async Task<HttpStatusCode> ExecCommand(string PathAndQuery)
         {
-            return (await ExecHttpCommand.ExecCommand(shcema, IpAddress, HttpPort, PathAndQuery, UserID, Password)).status;
+            return (await ExecHttpCommand.ExecCommand(scheme, IpAddress, HttpPort, PathAndQuery, UserID, Password)).status;
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace CameraController
         /// </summary>
         public HttpStatusCode ExecCommand(string PathAndQuery, out string body)
         {
-            var result = ExecHttpCommand.ExecCommand(shcema, IpAddress, HttpPort, PathAndQuery, UserID, Password).Result;
+            var result = ExecHttpCommand.ExecCommand(scheme, IpAddress, HttpPort, PathAndQuery, UserID, Password).Result;
             body = result.body;
             return result.status;
         }

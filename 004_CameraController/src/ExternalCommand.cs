@@ -17,7 +17,7 @@ namespace CameraController
 
         public string UserID { get; private set; }
         public string Password { get; private set; }
-        public string ModelNmae { get; private set; }
+        public string ModelName { get; private set; }
 
         /// <summary>
         /// Always returns exactly Count entries keyed "1" to Count. XML commands fill the slots in
@@ -69,7 +69,7 @@ namespace CameraController
             this.CmdURL = url;
             this.UserID = id;
             this.Password = pass;
-            this.ModelNmae = "";
+            this.ModelName = "";
         }
 
         /// <summary>

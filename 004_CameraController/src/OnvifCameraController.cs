@@ -67,7 +67,7 @@ namespace CameraController
         /// <summary>
         /// All requests, including the ONVIF ones, use plain HTTP.
         /// </summary>
-        private readonly string shcema = "http";
+        private readonly string scheme = "http";
 
         // コンストラクタ
         public OnvifCameraController(string ipAddr, string port, string username, string password, bool panInv, bool tiltInv)
@@ -92,9 +92,9 @@ namespace CameraController
                 rng.GetBytes(randomBytes);
             }
             DateTime dt = System.DateTime.Now;
-            SHA1CryptoServiceProvider sha16 = new SHA1CryptoServiceProvider();
-            UTF8Encoding enc3 = new UTF8Encoding();
-            return Convert.ToBase64String(sha16.ComputeHash(enc3.GetBytes(dt.ToString() + BitConverter.ToInt32(randomBytes, 0).ToString()))); ;
+            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+            UTF8Encoding utf8 = new UTF8Encoding();
+            return Convert.ToBase64String(sha1.ComputeHash(utf8.GetBytes(dt.ToString() + BitConverter.ToInt32(randomBytes, 0).ToString())));
         }
 
         private string Base64Encode(String key)
@@ -107,8 +107,7 @@ namespace CameraController
         {
             Encoding enc = Encoding.GetEncoding("UTF-8");
             byte[] computehash = SHA1.Create().ComputeHash(enc.GetBytes(key));
-            String strAlgorithm = Convert.ToBase64String(computehash);
-            return strAlgorithm;
+            return Convert.ToBase64String(computehash);
         }
 
         /// <summary>
@@ -218,7 +217,7 @@ namespace CameraController
             HttpStatusCode code;
             try
             {
-                code = ExecHttpCommand.ExecPostCommandSync(this.shcema, this.IpAddress, this.Port, path, reqBody, ONVIF_CONTENT_TYPE, "", "", out resBody);
+                code = ExecHttpCommand.ExecPostCommandSync(this.scheme, this.IpAddress, this.Port, path, reqBody, ONVIF_CONTENT_TYPE, "", "", out resBody);
                 if (code >= HttpStatusCode.BadRequest)
                 {
                     // An HTTP error status often means the digest was rejected because of clock
@@ -273,7 +272,7 @@ namespace CameraController
                 // Onvifサーバから時刻の取得
                 try
                 {
-                    HttpStatusCode code = ExecHttpCommand.ExecPostCommandSync(this.shcema, this.IpAddress, this.Port, ONVIF_DEVICE_SERVICE_URL, ONVIF_SOAP_MSG_GETDATE, ONVIF_CONTENT_TYPE, "", "", out string resBody);
+                    HttpStatusCode code = ExecHttpCommand.ExecPostCommandSync(this.scheme, this.IpAddress, this.Port, ONVIF_DEVICE_SERVICE_URL, ONVIF_SOAP_MSG_GETDATE, ONVIF_CONTENT_TYPE, "", "", out string resBody);
                     // On a non-2xx reply or a parse error, the offset to this machine's UTC is kept.
                     if (code < HttpStatusCode.MultipleChoices)
                     {
@@ -285,7 +284,7 @@ namespace CameraController
                                                                     int.Parse(timeElm.Element("Date").Element("Day").Value),
                                                                     int.Parse(timeElm.Element("Time").Element("Hour").Value),
                                                                     int.Parse(timeElm.Element("Time").Element("Minute").Value),
-                                                                    int.Parse(timeElm.Element("Time").Element("Second").Value)); ;
+                                                                    int.Parse(timeElm.Element("Time").Element("Second").Value));
                         // The camera reports UTC, so this offset is camera UTC minus local time.
                         // Adding it to local time gives camera UTC. Example: local 10:00:00 and
                         // camera 01:00:05 give an offset of -08:59:55, and 10:00:00 plus that
@@ -303,7 +302,7 @@ namespace CameraController
 
             // Every token built before ClearCameraTime runs reuses the cached offset, so one time
             // request serves a whole series of commands.
-            return System.DateTime.Now + diffTime; ;
+            return System.DateTime.Now + diffTime;
         }
 
         /// <summary>
@@ -496,13 +495,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
 
-            string ONVIF_SOAP_MSG_GET_PROFILE = "<GetNode xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><NodeToken>" + this.nodeToken + "</NodeToken></GetNode>";
+            string ONVIF_SOAP_MSG_GET_NODE = "<GetNode xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><NodeToken>" + this.nodeToken + "</NodeToken></GetNode>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_GET_PROFILE);
+                ONVIF_SOAP_MSG_GET_NODE);
             HttpStatusCode code = SendOnvifCommand(this.ptzControllUri.LocalPath, reqBody, out string resBody);
             if (code < HttpStatusCode.MultipleChoices)
             {
@@ -605,13 +604,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
 
-            string ONVIF_SOAP_MSG_GET_PROFILE = "<timg:GetImagingSettings><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetImagingSettings>";
+            string ONVIF_SOAP_MSG_GET_IMAGING_SETTINGS = "<timg:GetImagingSettings><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetImagingSettings>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"  xmlns:timg=\"http://www.onvif.org/ver20/imaging/wsdl\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_GET_PROFILE);
+                ONVIF_SOAP_MSG_GET_IMAGING_SETTINGS);
             return SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
         }
 
@@ -625,13 +624,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
             HttpStatusCode code = HttpStatusCode.BadRequest;
-            string ONVIF_SOAP_MSG_GET_PROFILE = "<timg:GetMoveOptions><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetMoveOptions>";
+            string ONVIF_SOAP_MSG_GET_MOVE_OPTIONS = "<timg:GetMoveOptions><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetMoveOptions>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"  xmlns:timg=\"http://www.onvif.org/ver20/imaging/wsdl\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_GET_PROFILE);
+                ONVIF_SOAP_MSG_GET_MOVE_OPTIONS);
             code = SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
             if (code < HttpStatusCode.MultipleChoices)
             {
@@ -671,13 +670,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
 
-            string ONVIF_SOAP_MSG_GET_PROFILE = "<timg:GetStatus><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetStatus>";
+            string ONVIF_SOAP_MSG_GET_STATUS = "<timg:GetStatus><timg:VideoSourceToken >" + VideoSourceToken + "</timg:VideoSourceToken ></timg:GetStatus>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"  xmlns:timg=\"http://www.onvif.org/ver20/imaging/wsdl\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_GET_PROFILE);
+                ONVIF_SOAP_MSG_GET_STATUS);
             code = SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
 
             return code;
@@ -698,13 +697,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
 
-            string ONVIF_SOAP_MSG_SET_PROFILE = "<timg:SetImagingSettings> <timg:VideoSourceToken>" + VideoSourceToken + "</timg:VideoSourceToken ><timg:ImagingSettings><tt:Focus><tt:AutoFocusMode>" + mode + "</tt:AutoFocusMode></tt:Focus ></timg:ImagingSettings></timg:SetImagingSettings>";
+            string ONVIF_SOAP_MSG_SET_IMAGING_SETTINGS = "<timg:SetImagingSettings> <timg:VideoSourceToken>" + VideoSourceToken + "</timg:VideoSourceToken ><timg:ImagingSettings><tt:Focus><tt:AutoFocusMode>" + mode + "</tt:AutoFocusMode></tt:Focus ></timg:ImagingSettings></timg:SetImagingSettings>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"  xmlns:timg=\"http://www.onvif.org/ver20/imaging/wsdl\"  xmlns:tt=\"http://www.onvif.org/ver10/schema\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_SET_PROFILE);
+                ONVIF_SOAP_MSG_SET_IMAGING_SETTINGS);
             code = SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
 
             return code;
@@ -725,7 +724,7 @@ namespace CameraController
 
             if ((command.Type == CustomCommand.ActionType.ActionCustom) && (command.Command.Length > 0))
             {
-                code = (await ExecHttpCommand.ExecCommand(this.shcema, this.IpAddress, this.Port, command.Command, this.UserID, this.Password)).status;
+                code = (await ExecHttpCommand.ExecCommand(this.scheme, this.IpAddress, this.Port, command.Command, this.UserID, this.Password)).status;
             }
             else
             {
@@ -761,13 +760,13 @@ namespace CameraController
             double moveValue = focusDistance * step;
             // The number is formatted with the invariant culture, so it is an XML float under any
             // culture.
-            string ONVIF_SOAP_MSG_SET_PROFILE = "<Move xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ><Focus>" + string.Format(CultureInfo.InvariantCulture, "<Relative xmlns=\"http://www.onvif.org/ver10/schema\"><Distance>{0}</Distance></Relative >", moveValue) + "</Focus></Move>";
+            string ONVIF_SOAP_MSG_MOVE = "<Move xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ><Focus>" + string.Format(CultureInfo.InvariantCulture, "<Relative xmlns=\"http://www.onvif.org/ver10/schema\"><Distance>{0}</Distance></Relative >", moveValue) + "</Focus></Move>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_SET_PROFILE);
+                ONVIF_SOAP_MSG_MOVE);
             code = SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
 
             return code;
@@ -809,13 +808,13 @@ namespace CameraController
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
 
-            string ONVIF_SOAP_MSG_SET_PROFILE = "<Stop xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ></Stop>";
+            string ONVIF_SOAP_MSG_STOP = "<Stop xmlns=\"http://www.onvif.org/ver20/imaging/wsdl\"> <VideoSourceToken>" + VideoSourceToken + "</VideoSourceToken ></Stop>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_SET_PROFILE);
+                ONVIF_SOAP_MSG_STOP);
             code = SendOnvifCommand(this.imageControllUri.LocalPath, reqBody, out string resBody);
 
             // Status is queried after the stop and its result ignored. The time offset is then
@@ -1020,13 +1019,13 @@ namespace CameraController
             {
                 throw new ConnectionException(ConnectionException.ErrorType.UnregisteredCmd, HttpStatusCode.BadRequest);
             }
-            string ONVIF_SOAP_MSG_SET_PROFILE = "<RemovePreset xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><ProfileToken>" + this.ProfileToken + "</ProfileToken><PresetToken>" + presetToken + "</PresetToken></RemovePreset>";
+            string ONVIF_SOAP_MSG_REMOVE_PRESET = "<RemovePreset xmlns=\"http://www.onvif.org/ver20/ptz/wsdl\"><ProfileToken>" + this.ProfileToken + "</ProfileToken><PresetToken>" + presetToken + "</PresetToken></RemovePreset>";
             string NameSpaceString = " xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" ";
 
             string reqBody = string.Format(ONVIF_SOAP_MSG_TMP,
                 NameSpaceString,
                 GetWsseSecurityUsernameToken(this.UserID, this.Password),
-                ONVIF_SOAP_MSG_SET_PROFILE);
+                ONVIF_SOAP_MSG_REMOVE_PRESET);
             string resBody = "";
             code = SendOnvifCommand(this.ptzControllUri.LocalPath, reqBody, out resBody);
             return code;
