@@ -608,7 +608,6 @@ namespace CyteTra
             // Replaces the port's source; the old one is disposed by its own task in that task's
             // finally block.
             cancellationToken[id] = new CancellationTokenSource();
-            CancellationToken token = cancellationToken[id].Token;
             Console.WriteLine("Sensor" + sensorInfo.MacroId + ":Exec");
 
             Task taskExecSensorAction = Task.Run(() =>
@@ -672,7 +671,7 @@ namespace CyteTra
                     }
                 }
             }
-            catch (OperationCanceledException e)
+            catch (OperationCanceledException)
             {
                 Console.WriteLine("Sensor" + sensorInfo.MacroId + ":Cancell");
             }
@@ -703,7 +702,7 @@ namespace CyteTra
                     {
                         // リトライする
                         errorCount++;
-                        AddDeviceLog(deviceController, 50);
+                        AddDeviceLog(deviceController, (int)ConnectionLog.ErrorType.DeviceBusy);
                     }
                     else
                     {
@@ -726,7 +725,7 @@ namespace CyteTra
             }
             else
             {
-                AddDeviceLog(deviceController, 50);
+                AddDeviceLog(deviceController, (int)ConnectionLog.ErrorType.DeviceBusy);
             }
         }
     }

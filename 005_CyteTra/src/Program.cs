@@ -30,8 +30,7 @@ namespace CyteTra
                 // With no arguments the missing config file is reported below.
                 if (args.Length > 0 && args[0].Equals("-v"))
                 {
-                    string version = String.Format(fileVersionInfo.ProductVersion ?? "");
-                    System.Console.WriteLine(version);
+                    System.Console.WriteLine(fileVersionInfo.ProductVersion ?? "");
                     Environment.Exit(0);
                 }
                 System.Console.WriteLine("== " + Assembly.GetExecutingAssembly().GetName().Name + " Apication [" + fileVersionInfo.ProductVersion + "] started ==");
@@ -53,19 +52,19 @@ namespace CyteTra
 
             try
             {
-                ThreadPool.GetMinThreads(out int cnt1, out int cnt2);
+                ThreadPool.GetMinThreads(out int workerThreads, out int completionPortThreads);
                 // Raises only the worker minimum to 150 and keeps the I/O completion minimum. This
                 // lets many blocking tasks (sleeping macros, polling loops) start without
                 // thread-pool injection delay.
-                ThreadPool.SetMinThreads(minThreadPool, cnt2);
-                ThreadPool.GetMinThreads(out cnt1, out cnt2);
-                Console.WriteLine($"Set Worker:{cnt1} Completion:{cnt2}");
+                ThreadPool.SetMinThreads(minThreadPool, completionPortThreads);
+                ThreadPool.GetMinThreads(out workerThreads, out completionPortThreads);
+                Console.WriteLine($"Set Worker:{workerThreads} Completion:{completionPortThreads}");
 
                 // メインプロセス
                 ConfigFile configFiles = ConfigFile.LoadConfigFile(args[0]);
                 // Blocks until StartUpMain returns. An exception from here on is printed and ends
                 // the process with exit code 1.
-                int ret = InternalMainAsync(configFiles).Result;
+                InternalMainAsync(configFiles).Wait();
                 
                 Console.WriteLine("MainEnd.");
             }

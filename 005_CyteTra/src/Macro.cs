@@ -20,7 +20,7 @@ namespace CyteTra
             FixCamera,
             FixDevice
         }
-        private static readonly string sunusedValue = "unused";
+        private static readonly string unusedValue = "unused";
         private static readonly string selCameraValue = "SelectedCamera";
         private static readonly string selDeviceValue = "SelectedDevice";
         private static readonly string fixCameraPrefix = "Camera_";
@@ -56,7 +56,7 @@ namespace CyteTra
                 {
                     // Only a command that parses as an int becomes Wait, so the executor can parse
                     // it again without failing.
-                    int sec = Int32.Parse(command);
+                    Int32.Parse(command);
                     Action = ActionType.Wait;
                 }
                 catch
@@ -79,7 +79,7 @@ namespace CyteTra
 
                 try
                 {
-                    int sec = Int32.Parse(Number);
+                    Int32.Parse(Number);
                     Action = ActionType.FixCamera;
                 }
                 catch
@@ -92,7 +92,7 @@ namespace CyteTra
 
                 try
                 {
-                    int sec = Int32.Parse(Number);
+                    Int32.Parse(Number);
                     Action = ActionType.FixDevice;
                 }
                 catch
@@ -244,14 +244,14 @@ namespace CyteTra
                             try
                             {
                                 //CMDが空の場合は１つめのコンストラクタから。
-                                string cmd = action.Element(xmlActionType).Value;
-                                string idOrFilePath = action.Element(xmlCommand).Value;
+                                string actionType = action.Element(xmlActionType).Value;
+                                string command = action.Element(xmlCommand).Value;
                                 // A missing ActionType or Command element throws, and the break
                                 // drops every later action in this macro.
-                                ActionList[idx.ToString()] = new MacroAction(cmd, idOrFilePath);
+                                ActionList[idx.ToString()] = new MacroAction(actionType, command);
                                 // isEmpty is cleared by any non-"unused" type, even one that
                                 // parses to ActionType.None.
-                                if (cmd.Equals(presetUnused) == false)
+                                if (actionType.Equals(presetUnused) == false)
                                 {
                                     isEmpty = false;
                                 }
