@@ -18,7 +18,7 @@ namespace Tests
         static Unit Sensors(params string[] options)
         {
             var ports = new[] { "8080", "8091", "8092", "8093", "8094" };
-            return new Unit("005_CyteTra", false, ports.Select(p => options.FirstOrDefault(o => o.StartsWith(p + ":")) ?? p).ToArray());
+            return new Unit("CyteTra", false, ports.Select(p => options.FirstOrDefault(o => o.StartsWith(p + ":")) ?? p).ToArray());
         }
 
         static Unit Started(params string[] options)
@@ -194,7 +194,7 @@ namespace Tests
 
     public class CyteTraRuleTests : IDisposable
     {
-        readonly Unit unit = new Unit("005_CyteTra", false);
+        readonly Unit unit = new Unit("CyteTra", false);
 
         public CyteTraRuleTests()
         {

@@ -26,7 +26,7 @@ namespace Tests
     {
         [Theory]
         [InlineData("StartUpSwitcher", "StartUpSwitcher.exe", "CameraCustom")]
-        [InlineData("005_CyteTra", "CyteTra.exe", "DeviceLog")]
+        [InlineData("CyteTra", "CyteTra.exe", "DeviceLog")]
         public void ListWithoutAnEntryStopsTheProgramWithAnError(string folder, string exe, string entry)
         {
             using (var unit = new Unit(folder, false))
