@@ -56,22 +56,22 @@ namespace SetFireWall
             gaibuprg.Arguments = arg;
 
             //外部プロセスの起動情報 gaibuprg を使用して外部プロセスの作成
-            Process ps2 = new Process();
-            ps2.StartInfo = gaibuprg;
+            Process process = new Process();
+            process.StartInfo = gaibuprg;
 
-            ps2.StartInfo.CreateNoWindow = true;                    // コンソール・ウィンドウを開かない
+            process.StartInfo.CreateNoWindow = true;                // コンソール・ウィンドウを開かない
             // UseShellExecute must be false for RedirectStandardOutput and CreateNoWindow to take
             // effect.
-            ps2.StartInfo.UseShellExecute = false;                  // シェル機能を使用しない
-            ps2.StartInfo.RedirectStandardOutput = true;            // 標準出力をリダイレクト
+            process.StartInfo.UseShellExecute = false;              // シェル機能を使用しない
+            process.StartInfo.RedirectStandardOutput = true;        // 標準出力をリダイレクト
 
             //外部プロセスの起動
-            ps2.Start();
+            process.Start();
 
             // Waits at most 10 s and ignores the exit code, so a hung or failed netsh does not
             // stop setup. Standard output is redirected but never read, so a very large output
             // could fill the pipe before exit.
-            ps2.WaitForExit(10000);                                 // 終了を最大10秒待機
+            process.WaitForExit(10000);                             // 終了を最大10秒待機
         }
     }
 }
