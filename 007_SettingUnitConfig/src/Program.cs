@@ -43,7 +43,7 @@ namespace SettingUnitConfig
             {
                 Console.WriteLine("Start UnitSettingServer.");
                 var unitSetting = ConfigFile.LoadConfigFile(args[0]);
-                var result = InternalMainAsync(unitSetting).Result;
+                InternalMainAsync(unitSetting).Wait();
                 Console.WriteLine("Finish UnitSettingServer.");
             }
             catch (Exception e)
@@ -70,11 +70,11 @@ namespace SettingUnitConfig
             client.Client.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, clsChoyStickCommand.pcToUnitPort));
             client.EnableBroadcast = true;
 
-            var endoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, clsChoyStickCommand.pcToUnitPort);
+            var endpoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, clsChoyStickCommand.pcToUnitPort);
 
             while (true)
             {
-                byte[] buffer = client.Receive(ref endoint);
+                byte[] buffer = client.Receive(ref endpoint);
 
                 var network = new NetworkInfo(nicName, config.Interfaces, config.WebPort);
                 if (clsChoyStickCommand.isValidCommand(buffer, network.MacAddressBytes))

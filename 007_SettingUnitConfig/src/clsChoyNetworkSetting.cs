@@ -23,7 +23,7 @@ namespace SettingUnitConfig
 
         ushort http_port;
 
-        public clsChoyNetworkSetting CreateCameraController(byte[] ip, byte[] gw, string[] dns, byte mask, ushort port)
+        public clsChoyNetworkSetting CreateNetworkSetting(byte[] ip, byte[] gw, string[] dns, byte mask, ushort port)
         {
             return new clsChoyNetworkSetting(ip, gw, dns, mask, port);
         }

@@ -256,10 +256,10 @@ namespace SettingUnitConfig
             {
                 buffer[indexSubnet + i] = mask[i];
             }
-            byte[] getway = IpV4StringToBytes(network.DefaultGateway);
+            byte[] gateway = IpV4StringToBytes(network.DefaultGateway);
             for (int i = 0; i < GatewayLen; i++)
             {
-                buffer[indexGateway + i] = getway[i];
+                buffer[indexGateway + i] = gateway[i];
             }
             byte[] dns = IpV4StringToBytes(network.DnsServer);
             for (int i = 0; i < DnsLen; i++)
@@ -455,7 +455,7 @@ namespace SettingUnitConfig
             // ハンドラの生成
             HttpClientHandler handler = new HttpClientHandler();
             // レスポンスデータの初期化
-            HttpResponseMessage reponse = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
+            HttpResponseMessage response = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
             body = "";
             if (userId.Length > 0)
             {
@@ -470,9 +470,9 @@ namespace SettingUnitConfig
                 var content = new StringContent(reqBody, Encoding.UTF8, contentType);
                 Task<HttpResponseMessage> task = client.PostAsync(accessUri, content);
                 task.Wait();
-                reponse = task.Result;
+                response = task.Result;
 
-                Task<string> strTask = reponse.Content.ReadAsStringAsync();
+                Task<string> strTask = response.Content.ReadAsStringAsync();
                 while (true)
                 {
                     if (strTask.IsCompleted)
@@ -483,7 +483,7 @@ namespace SettingUnitConfig
                 }
                 body = strTask.Result;
                 Console.WriteLine("execPost " + accessUri+"---"+reqBody);
-                Console.WriteLine(string.Format("resCode={0}:{1}", (int)reponse.StatusCode, body));
+                Console.WriteLine(string.Format("resCode={0}:{1}", (int)response.StatusCode, body));
             }
             catch (HttpRequestException)
             {
@@ -503,7 +503,7 @@ namespace SettingUnitConfig
             }
             client.Dispose();
 
-            return reponse.StatusCode;
+            return response.StatusCode;
         }
         #endregion
     }

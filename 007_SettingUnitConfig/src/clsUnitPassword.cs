@@ -74,8 +74,7 @@ namespace SettingUnitConfig
             SHA1CryptoServiceProvider cryptoProvider = new SHA1CryptoServiceProvider();
             byte[] bytesHash = cryptoProvider.ComputeHash(bytes);
             //base64化
-            string base64String = Convert.ToBase64String(bytesHash);
-            return base64String;
+            return Convert.ToBase64String(bytesHash);
         }
         /// <summary>
         /// 受信したハッシュ値を比較して認証する
