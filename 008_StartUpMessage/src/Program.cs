@@ -5,8 +5,8 @@ namespace StartUpMessage {
 
 	internal class Program {
 		private static async Task<int> InternalMainAsync(string configFileName) {
-			var stupmsg = new StartUpMessage();
-			return stupmsg.StartUpMain(configFileName);
+			var startUpMessage = new StartUpMessage();
+			return startUpMessage.StartUpMain(configFileName);
 		}
 
 		private static void Main(string[] args) {
@@ -18,7 +18,7 @@ namespace StartUpMessage {
 			} catch { };
 			try {
 				// Blocks until drawing finishes; any failure is swallowed so boot continues.
-				var result = InternalMainAsync(configfile).Result;
+				InternalMainAsync(configfile).Wait();
 				Console.WriteLine("StartUp...");
 			}
 			catch (Exception) {

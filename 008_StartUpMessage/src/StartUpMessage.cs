@@ -42,18 +42,18 @@ namespace StartUpMessage {
 			} catch {
 				line1 = "                ";
 			}
-			var tPack = new DisplayText("aa", 0, line0, line1, "");
-			dispDrv.DrawDisplay(tPack);
+			var displayText = new DisplayText("aa", 0, line0, line1, "");
+			dispDrv.DrawDisplay(displayText);
 			dispDrv.RedrawDisplay();
 		}
 
 		public int StartUpMain(string configfile) {
 			//read lines
 			if (System.IO.File.Exists(configfile)) {
-				var strxx = System.IO.File.ReadAllText(configfile);
+				var text = System.IO.File.ReadAllText(configfile);
 				// Splitting on all three line endings keeps stray carriage returns out of the
 				// shown text.
-				lines = strxx.Split(new string[] { "\r\n", "\r", "\n" }, System.StringSplitOptions.None);
+				lines = text.Split(new string[] { "\r\n", "\r", "\n" }, System.StringSplitOptions.None);
 			}
 			//Draw display
 			DrawDisp();
