@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the unit's own file system and its key matrix: lays out a fake root folder with
 what the programs read and write under it (dev/shm/, the settings folder under opt/ that
-003's ProductInfo.cs names, media/usb0/ and the sysfs
+StartUpSwitcher's ProductInfo.cs names, media/usb0/ and the sysfs
 GPIO files sys/class/gpio/{export,unexport,gpioN/direction,gpioN/value}). Not the real board.
 
 usage: sysroot.py ROOT [--keypad]
