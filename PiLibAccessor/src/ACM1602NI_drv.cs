@@ -66,13 +66,13 @@ namespace PiLib.Accessor
             i2cDevice = device;
 
             ClearDisplay();
-            ResetLdcConfig();
+            ResetLcdConfig();
 
             ClearDisplay();
 
         }
 
-        public void ResetLdcConfig()
+        public void ResetLcdConfig()
         {
             if(execMode == PiMode.Drive_I2C)
             {
@@ -263,7 +263,7 @@ namespace PiLib.Accessor
         {
             // The configuration is reapplied before every redraw, so the display settings are
             // rewritten on each pass.
-            ResetLdcConfig();
+            ResetLcdConfig();
 
             if (isBlinked)
             {
